@@ -238,7 +238,7 @@ namespace HMBackToNatureRecomp.Launcher
                     log.Info("ENGINE", source);
 
                 var effectiveArgs = LauncherContainmentAndModule.BuildEffectiveForwardedArgs(cli, env, packagePath, discForResolve);
-                return LauncherLoggerAndRunner.LaunchPlayer(executable, effectiveArgs, baseDir, cli, log, hideWindow: hideWindow);
+                return LauncherLoggerAndRunner.LaunchPlayer(executable, effectiveArgs, baseDir, cli, log, suppressWindowOverride: hideWindow);
             }
             catch (OperationCanceledException)
             {

@@ -19,11 +19,11 @@ public readonly record struct XaForm2SectorHeader(
     byte Submode,
     byte CodingInfo,
     bool IsForm2,
-    bool IsRealTime,
-    bool IsAudioSector,
     bool IsEndOfFile,
+    bool IsRealTime,
     bool IsTrigger,
+    bool IsData,
     int Channels,
     int SampleRateHz,
     int BitsPerSample,
-    bool HasEmphasis);
+    bool IsStereoInterleaved);

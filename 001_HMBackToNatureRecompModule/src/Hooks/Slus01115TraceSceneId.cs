@@ -1,7 +1,6 @@
 using System.Runtime.Loader;
 using System.Text.Json;
 using Foundation.Retro;
-using HMBackToNatureRecomp.Module.Internal;
 
 namespace HMBackToNatureRecomp.Module.Hooks;
 

@@ -2,6 +2,7 @@ using System.Globalization;
 using System.Text.Json.Nodes;
 using Foundation.Core;
 using HMBackToNatureRecomp.Module.Settings;
+using HMBackToNatureRecomp.Launcher.Settings;
 
 namespace HMBackToNatureRecomp.Module.Manifests;
 

@@ -1,4 +1,3 @@
-using HMBackToNatureRecomp.Module.Internal;
 
 namespace HMBackToNatureRecomp.Module.Overlays;
 
