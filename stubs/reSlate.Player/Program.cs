@@ -67,6 +67,7 @@ for (; frame < frames && !cpu.ExitRequested; frame++)
     {
         cpu.RunSlice(subTick.SubTickEntryPc, 0xFFFFFFFCu, false);
         patch.OnAfterCall(cpu, subTick.SubTickEntryPc);
+        cpu.ShouldUnwind = false;
     }
 
     if (module.WidescreenProvider.IsActiveTrueWidescreenSupported(cpu))
