@@ -253,7 +253,8 @@ internal static class LauncherCliAndContainment
             ("data folder", env.DataDirectory),
             ("config file", env.ConfigFilePath),
             ("log folder", env.LogDirectory),
-            ("save folder", cli.SaveDir),
+            // A relative save folder lies under the data folder, as the save migration puts it.
+            ("save folder", string.IsNullOrWhiteSpace(cli.SaveDir) ? null : Path.GetFullPath(cli.SaveDir.Trim(), env.DataDirectory)),
         };
         foreach (var (label, path) in paths)
         {

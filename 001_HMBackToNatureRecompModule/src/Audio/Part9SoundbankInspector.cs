@@ -191,7 +191,7 @@ public sealed class Part9SoundbankInspector
             return false;
         }
 
-        bool isEndOfFile = (submode & 0x40) != 0;
+        bool isEndOfFile = (submode & 0x80) != 0;
         bool isRealTime = (submode & 0x44) == 0x44; // Audio + Real-Time both set
 
         // Bits 0-1 select channels, bits 2-3 the rate and bits 4-5 the sample width. For example,
@@ -223,8 +223,8 @@ public sealed class Part9SoundbankInspector
             isForm2,
             isEndOfFile,
             isRealTime,
-            IsTrigger: (submode & 0x80) != 0,
-            IsData: (submode & 0x10) != 0,
+            IsTrigger: (submode & 0x10) != 0,
+            IsData: (submode & 0x08) != 0,
             channels,
             hz,
             bits,

@@ -1,0 +1,102 @@
+using System.Buffers.Binary;
+using HMBackToNatureRecomp.Module.Audio;
+using reStation.Core.Cpu;
+
+namespace HMBackToNatureRecomp.Module.Tests;
+
+public sealed class AudioTests
+{
+    private const uint MainLeft = 0x1F80_1D80, MainRight = 0x1F80_1D82, KeyOn = 0x1F80_1D88, Control = 0x1F80_1DAA;
+
+    [Fact]
+    public void Telemetry_follows_the_spu_fade_and_stream_counters()
+    {
+        var cpu = new PsxCpu();
+        var inspector = new Part9SoundbankInspector();
+        cpu.Write16(Control, 0xC001); // enabled, unmuted, CD audio in
+        cpu.Write16(MainLeft, 0x3000);
+        cpu.Write16(MainRight, 0x7000); // linear -0x1000
+        cpu.Write16(KeyOn, 0x0005);
+        cpu.Spu.XaFramesDecoded = 7;
+        cpu.CdRom.XaSectorsDelivered = 9;
+
+        var first = inspector.CaptureTelemetry(cpu);
+        Assert.Equal((0x3000, XaFadeDirection.Holding, true, true, true), (first.PeakMainVolume, first.FadeDirection, first.IsSpuEnabled, first.IsSpuUnmuted, first.IsCdAudioEnabled));
+        Assert.Equal((2, 7L, 9L, 22), (first.ActiveVoiceCount, first.XaFramesDecoded, first.XaSectorsDelivered, first.WindowRegisters.Count));
+
+        cpu.Write16(MainLeft, 0x0800);
+        var down = inspector.CaptureTelemetry(cpu);
+        Assert.Equal((0x1000, XaFadeDirection.FadingOut), (down.PeakMainVolume, down.FadeDirection));
+        cpu.Write16(MainLeft, 0x2000);
+        Assert.Equal(XaFadeDirection.FadingIn, inspector.CaptureTelemetry(cpu).FadeDirection);
+        Assert.Equal(2, inspector.ObservedFadeTransitions);
+
+        cpu.Write16(Control, 0x8001);
+        var muted = inspector.CaptureTelemetry(cpu);
+        Assert.Equal(XaFadeDirection.Muted, muted.FadeDirection);
+        Assert.Same(muted, inspector.CaptureTelemetry(cpu));
+        cpu.Spu.XaDrops = 1;
+        Assert.Equal(1, inspector.CaptureTelemetry(cpu).XaDrops);
+        Assert.Equal(0x3000, first.WindowRegisters[0]); // an earlier snapshot keeps its own registers
+    }
+
+    [Theory]
+    [InlineData(2336, 0x64, 0x05, false, true)]   // real-time audio, stereo 18900 Hz 4-bit
+    [InlineData(2336, 0x24, 0x02, false, true)]   // not real-time: coding info is not checked
+    [InlineData(2352, 0x64, 0x05, false, false)]  // a whole raw sector
+    [InlineData(2336, 0x64, 0x05, true, false)]   // the two subheader copies differ
+    [InlineData(2336, 0x44, 0x05, false, false)]  // Form 1
+    [InlineData(2336, 0x64, 0x02, false, false)]  // real-time with a reserved channel mode
+    public void Xa_form2_sector_checks(int length, byte submode, byte coding, bool copiesDiffer, bool ok)
+    {
+        var sector = new byte[length];
+        byte[] subheader = [1, 0, submode, coding];
+        subheader.CopyTo(sector, 0);
+        subheader.CopyTo(sector, 4);
+        if (copiesDiffer) sector[5] = 3;
+
+        Assert.Equal(ok, Part9SoundbankInspector.TryInspectXaForm2Sector(sector, out var header, out var error));
+
+        Assert.Equal(ok, error.Length == 0);
+        if (ok) Assert.Equal((submode == 0x64, submode == 0x64 ? 2 : 1, submode == 0x64 ? 18900 : 37800, 4), (header.IsRealTime, header.Channels, header.SampleRateHz, header.BitsPerSample));
+    }
+
+    [Theory]
+    [InlineData(20, 0x56414270u, 7u, null)]
+    [InlineData(19, 0x56414270u, 7u, "at least 20 bytes")]
+    [InlineData(20, 0x56414271u, 7u, "magic")]
+    [InlineData(20, 0x56414270u, 4u, "VAB version 4")]
+    public void PBav_header_checks(int length, uint magic, uint version, string? errorFragment)
+    {
+        var bytes = new byte[Math.Max(length, 8)];
+        BinaryPrimitives.WriteUInt32LittleEndian(bytes, magic);
+        BinaryPrimitives.WriteUInt32LittleEndian(bytes.AsSpan(4), version);
+
+        var ok = Part9SoundbankInspector.TryValidatePBavHeader(bytes.AsSpan(0, length), out var header, out var error);
+
+        Assert.Equal(errorFragment is null, ok);
+        Assert.Contains(errorFragment ?? string.Empty, error);
+        if (ok) Assert.Equal((7u, false), (header.Version, header.HasExtendedCounts));
+    }
+
+    [Theory]
+    [InlineData(15, 1, 480, null)]
+    [InlineData(14, 1, 480, "at least 15 bytes")]
+    [InlineData(15, 0x11, 480, "SEQ version 17")]
+    [InlineData(15, 1, 0, "timing values")]
+    public void PQes_header_checks(int length, int version, int resolution, string? errorFragment)
+    {
+        var bytes = new byte[15];
+        "pQES"u8.CopyTo(bytes);
+        BinaryPrimitives.WriteUInt32BigEndian(bytes.AsSpan(4), (uint)version);
+        BinaryPrimitives.WriteUInt16BigEndian(bytes.AsSpan(8), (ushort)resolution);
+        byte[] tail = [0x07, 0xA1, 0x20, 4, 2]; // 500000 us per beat, 4/4 written as 4 and 2
+        tail.CopyTo(bytes, 10);
+
+        var ok = Part9SoundbankInspector.TryValidatePQesHeader(bytes.AsSpan(0, length), out var header, out var error);
+
+        Assert.Equal(errorFragment is null, ok);
+        Assert.Contains(errorFragment ?? string.Empty, error);
+        if (ok) Assert.Equal(new PQesHeader(1, 480, 500_000, 4, 2), header);
+    }
+}

@@ -1,0 +1,43 @@
+using HMBackToNatureRecomp.Module.Input;
+using reStation.Core.Cpu;
+
+namespace HMBackToNatureRecomp.Module.Tests;
+
+public sealed class RumbleTests
+{
+    [Fact]
+    public void Tick_end_reads_the_port_0_motors_and_counts_active_ticks()
+    {
+        var cpu = new PsxCpu();
+        var rumble = new Slus01115HapticRumbleController();
+        cpu.Joypad.SetMotorState(0, 0x40, 0xFF);
+        cpu.Joypad.SetMotorState(1, 0x11, 0x22);
+
+        Assert.Equal(new Slus01115HapticSample(true, 0x40, 0xFF, 1, false), rumble.ObserveTickEnd(cpu, true));
+
+        cpu.Joypad.SetMotorState(0, 0, 0);
+        Assert.Equal(new Slus01115HapticSample(true, 0, 0, 1, false), rumble.ObserveTickEnd(cpu, true));
+    }
+
+    [Theory]
+    [InlineData(false, false)] // rumble off: motors read zero, nothing counted
+    [InlineData(true, true)]   // a render pass inside the tick: the tick is not counted twice
+    public void Gated_or_render_pass_observation_does_not_count(bool enabled, bool inSubTickRender)
+    {
+        var cpu = new PsxCpu();
+        var rumble = new Slus01115HapticRumbleController();
+        cpu.Joypad.SetMotorState(0, 0x40, 0x80);
+        rumble.ObserveTickEnd(cpu, true);
+        if (inSubTickRender)
+        {
+            cpu.BeginSubTickFrame();
+        }
+
+        var sample = rumble.ObserveTickEnd(cpu, enabled);
+
+        Assert.Equal(1, sample.PulseCount);
+        Assert.Equal(enabled, sample.IsEnabled);
+        Assert.Equal(enabled ? (byte)0x40 : (byte)0, sample.SmallMotor);
+        Assert.Equal(enabled ? (byte)0x80 : (byte)0, sample.LargeMotor);
+    }
+}
