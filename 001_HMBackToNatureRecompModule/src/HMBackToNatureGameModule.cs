@@ -36,6 +36,12 @@ public sealed class HMBackToNatureGameModule : IReStationGameModule
 
     public IRecompWidescreenProvider WidescreenProvider => _vramGuard;
 
+    /// <summary>The rumble observed at each tick end.</summary>
+    public Slus01115HapticRumbleController Rumble => _rumble;
+
+    /// <summary>The SPU/XA telemetry captured at each tick end.</summary>
+    public Part9SoundbankInspector SoundbankInspector => _soundbankInspector;
+
     /// <summary>
     /// Migrates the data folder (the parent of the game-data folder), stages the boot media,
     /// registers the companion compiled modules and reports readiness, then builds the hooks.
@@ -48,7 +54,12 @@ public sealed class HMBackToNatureGameModule : IReStationGameModule
         var dataDir = Path.GetDirectoryName(Path.TrimEndingDirectorySeparator(Path.GetFullPath(host.GameDataDirectory)))
                       ?? host.GameDataDirectory;
 
-        DiscManifestMigrator.MigrateIfNeeded(dataDir, m => log?.Info("MIGRATE", m), m => log?.Warn("MIGRATE", m));
+        try { DiscManifestMigrator.MigrateIfNeeded(dataDir, m => log?.Info("MIGRATE", m), m => log?.Warn("MIGRATE", m)); }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException)
+        {
+            log?.Warn("MIGRATE", ex.Message);
+        }
+
         SaveMigrationHelper.MigrateLegacySavesAndMemcardsIfNeeded(dataDir, m => log?.Info("MIGRATE", m), m => log?.Warn("MIGRATE", m));
 
         var staged = Slus01115MediaAndAotHelper.EnsureBootMediaStagedAsync(host, Manifest, Slus01115ModuleConstants.DefaultBootExecutable)

@@ -1,6 +1,6 @@
 using System.Buffers.Binary;
 using HMBackToNatureRecomp.Module.Audio;
-using reStation.Core.Cpu;
+using HMBackToNatureRecomp.Module.Tests.TestSupport;
 
 namespace HMBackToNatureRecomp.Module.Tests;
 
@@ -11,8 +11,16 @@ public sealed class AudioTests
     [Fact]
     public void Telemetry_follows_the_spu_fade_and_stream_counters()
     {
-        var cpu = new PsxCpu();
-        var inspector = new Part9SoundbankInspector();
+        using var kit = new ModuleTestKit();
+        var cpu = kit.Cpu;
+        var module = kit.Boot(kit.Host());
+        var inspector = module.SoundbankInspector;
+        SpuStreamTelemetrySnapshot Tick()
+        {
+            module.OnTickEnd(cpu);
+            return inspector.LastSnapshot!;
+        }
+
         cpu.Write16(Control, 0xC001); // enabled, unmuted, CD audio in
         cpu.Write16(MainLeft, 0x3000);
         cpu.Write16(MainRight, 0x7000); // linear -0x1000
@@ -20,23 +28,23 @@ public sealed class AudioTests
         cpu.Spu.XaFramesDecoded = 7;
         cpu.CdRom.XaSectorsDelivered = 9;
 
-        var first = inspector.CaptureTelemetry(cpu);
+        var first = Tick();
         Assert.Equal((0x3000, XaFadeDirection.Holding, true, true, true), (first.PeakMainVolume, first.FadeDirection, first.IsSpuEnabled, first.IsSpuUnmuted, first.IsCdAudioEnabled));
         Assert.Equal((2, 7L, 9L, 22), (first.ActiveVoiceCount, first.XaFramesDecoded, first.XaSectorsDelivered, first.WindowRegisters.Count));
 
         cpu.Write16(MainLeft, 0x0800);
-        var down = inspector.CaptureTelemetry(cpu);
+        var down = Tick();
         Assert.Equal((0x1000, XaFadeDirection.FadingOut), (down.PeakMainVolume, down.FadeDirection));
         cpu.Write16(MainLeft, 0x2000);
-        Assert.Equal(XaFadeDirection.FadingIn, inspector.CaptureTelemetry(cpu).FadeDirection);
+        Assert.Equal(XaFadeDirection.FadingIn, Tick().FadeDirection);
         Assert.Equal(2, inspector.ObservedFadeTransitions);
 
         cpu.Write16(Control, 0x8001);
-        var muted = inspector.CaptureTelemetry(cpu);
+        var muted = Tick();
         Assert.Equal(XaFadeDirection.Muted, muted.FadeDirection);
-        Assert.Same(muted, inspector.CaptureTelemetry(cpu));
+        Assert.Same(muted, Tick());
         cpu.Spu.XaDrops = 1;
-        Assert.Equal(1, inspector.CaptureTelemetry(cpu).XaDrops);
+        Assert.Equal(1, Tick().XaDrops);
         Assert.Equal(0x3000, first.WindowRegisters[0]); // an earlier snapshot keeps its own registers
     }
 

@@ -2,6 +2,7 @@ using System.Text.Json.Nodes;
 using HMBackToNatureRecomp.Module.Contracts;
 using HMBackToNatureRecomp.Module.Manifests;
 using HMBackToNatureRecomp.Module.Saves;
+using HMBackToNatureRecomp.Module.Tests.TestSupport;
 
 namespace HMBackToNatureRecomp.Module.Tests;
 
@@ -139,6 +140,21 @@ public sealed class MigrationTests : IDisposable
 
         Assert.Contains("Containment Violation", Assert.Throws<InvalidOperationException>(() => DiscManifestMigrator.MigrateIfNeeded(_root)).Message);
         Assert.Equal(text, File.ReadAllText(At("gamedata/disc_manifest.json")));
+    }
+
+    [Fact]
+    public void Module_boot_logs_a_refused_manifest_path_and_goes_on()
+    {
+        using var kit = new ModuleTestKit();
+        var text = new JsonObject { ["moduleId"] = "hmbacktonature-recomp", ["preloadRomDir"] = "../../etc" }.ToJsonString();
+        var path = Path.Combine(kit.Dir("gamedata"), "disc_manifest.json");
+        File.WriteAllText(path, text);
+
+        kit.Boot(kit.Host());
+
+        Assert.Contains("[WARN] [MIGRATE] Fail-Closed Containment Violation", kit.Log);
+        Assert.Contains("[READY]", kit.Log);
+        Assert.Equal(text, File.ReadAllText(path));
     }
 
     [Theory]

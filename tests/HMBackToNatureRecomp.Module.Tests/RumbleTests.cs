@@ -1,5 +1,7 @@
 using HMBackToNatureRecomp.Module.Input;
+using HMBackToNatureRecomp.Module.Tests.TestSupport;
 using reStation.Core.Cpu;
+using reStation.Core.Hosting;
 
 namespace HMBackToNatureRecomp.Module.Tests;
 
@@ -8,15 +10,18 @@ public sealed class RumbleTests
     [Fact]
     public void Tick_end_reads_the_port_0_motors_and_counts_active_ticks()
     {
-        var cpu = new PsxCpu();
-        var rumble = new Slus01115HapticRumbleController();
+        using var kit = new ModuleTestKit();
+        var cpu = kit.Cpu;
+        var module = kit.Boot(new StandInHost(cpu, kit.GameDataDir) { IsRumbleEnabled = true });
         cpu.Joypad.SetMotorState(0, 0x40, 0xFF);
         cpu.Joypad.SetMotorState(1, 0x11, 0x22);
 
-        Assert.Equal(new Slus01115HapticSample(true, 0x40, 0xFF, 1, false), rumble.ObserveTickEnd(cpu, true));
+        module.OnTickEnd(cpu);
+        Assert.Equal(new Slus01115HapticSample(true, 0x40, 0xFF, 1, false), module.Rumble.Snapshot());
 
         cpu.Joypad.SetMotorState(0, 0, 0);
-        Assert.Equal(new Slus01115HapticSample(true, 0, 0, 1, false), rumble.ObserveTickEnd(cpu, true));
+        module.OnTickEnd(cpu);
+        Assert.Equal(new Slus01115HapticSample(true, 0, 0, 1, false), module.Rumble.Snapshot());
     }
 
     [Theory]
