@@ -42,6 +42,7 @@ public sealed class AudioTests
 
     [Theory]
     [InlineData(2336, 0x64, 0x05, false, true)]   // real-time audio, stereo 18900 Hz 4-bit
+    [InlineData(2336, 0x64, 0x45, false, true)]   // coding bit 6 is emphasis: still stereo
     [InlineData(2336, 0x24, 0x02, false, true)]   // not real-time: coding info is not checked
     [InlineData(2352, 0x64, 0x05, false, false)]  // a whole raw sector
     [InlineData(2336, 0x64, 0x05, true, false)]   // the two subheader copies differ
@@ -58,7 +59,8 @@ public sealed class AudioTests
         Assert.Equal(ok, Part9SoundbankInspector.TryInspectXaForm2Sector(sector, out var header, out var error));
 
         Assert.Equal(ok, error.Length == 0);
-        if (ok) Assert.Equal((submode == 0x64, submode == 0x64 ? 2 : 1, submode == 0x64 ? 18900 : 37800, 4), (header.IsRealTime, header.Channels, header.SampleRateHz, header.BitsPerSample));
+        if (ok) Assert.Equal((submode == 0x64, false, coding == 0x45, submode == 0x64 ? 2 : 1, submode == 0x64 ? 18900 : 37800, 4),
+            (header.IsRealTime, header.IsEndOfFile, header.HasEmphasis, header.Channels, header.SampleRateHz, header.BitsPerSample));
     }
 
     [Theory]

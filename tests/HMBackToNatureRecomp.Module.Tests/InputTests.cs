@@ -70,6 +70,7 @@ public sealed class InputTests
     [InlineData("10", "95", 0.2f, 143, true)] // rescaled between inner and outer
     [InlineData("10", "85", 0.9f, 255, true)] // past the outer cap: full deflection
     [InlineData("60", "95", 0.55f, 142, true)] // inner capped at 50%
+    [InlineData("", "95", 0.26f, 145, true)] // no inner option: the profile's 15%
     public void Stick_IsRescaledBetweenTheDeadzoneOptions(string inner, string outer, float rawX, byte axisX, bool right)
     {
         var cpu = new PsxCpu();

@@ -133,6 +133,7 @@ public sealed class SubTickHookTests
     [InlineData("480i", false, 1, "480i-interlace")]
     [InlineData("fade", false, 1, "fade-transition")]
     [InlineData("titleOverlay", false, 1, "non-gameplay-overlay-0x0D")]
+    [InlineData("bootOverlay", false, 1, "non-gameplay-overlay-0x00")] // the splash is no gameplay overlay
     [InlineData("slotAOverlay", false, 1, "non-gameplay-overlay-0x05")]
     [InlineData("areaLoading", false, 1, "area-loading")]
     [InlineData("dialogue", false, 1, "modal-or-dialogue")]
@@ -156,6 +157,7 @@ public sealed class SubTickHookTests
         {
             case "480i": cpu.Write32(0x1F801814u, 0x08000024u); break; // GP1 display mode: interlaced, 480 lines
             case "fade": cpu.Write32(Hook.FadeStateAddr, 1); break;
+            case "bootOverlay": cpu.Write32(OverlayIdAddr, 0); break;
             case "slotAOverlay": tracker.ActivateOverlay(2); break;
             case "areaLoading": cpu.Write32(0x80070CC0u, 1); break;
             case "dialogue": cpu.Write32(0x8006C904u, 1); break;

@@ -26,4 +26,4 @@ public readonly record struct XaForm2SectorHeader(
     int Channels,
     int SampleRateHz,
     int BitsPerSample,
-    bool IsStereoInterleaved);
+    bool HasEmphasis);

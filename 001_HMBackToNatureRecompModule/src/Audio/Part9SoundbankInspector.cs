@@ -228,7 +228,7 @@ public sealed class Part9SoundbankInspector
             channels,
             hz,
             bits,
-            IsStereoInterleaved: (codingInfo & 0x40) != 0);
+            HasEmphasis: (codingInfo & 0x40) != 0);
 
         error = string.Empty;
         return true;

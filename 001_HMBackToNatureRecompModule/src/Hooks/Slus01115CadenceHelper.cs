@@ -118,7 +118,7 @@ internal static class Slus01115CadenceHelper
         // Only the gameplay overlay classes are eligible.
         var overlayClass = cpu.Read32(0x8005E39C);
         // This list matches the overlays CanSkipCutscene treats as event-script capable.
-        var gameplayClass = overlayClass is 0x00 or 0x02 or 0x06 or 0x0E or 0x0F or 0x13 or 0x14;
+        var gameplayClass = overlayClass is 0x02 or 0x06 or 0x0E or 0x0F or 0x13 or 0x14;
         if (!gameplayClass)
         {
             reason = $"non-gameplay-overlay-0x{overlayClass:X2}";

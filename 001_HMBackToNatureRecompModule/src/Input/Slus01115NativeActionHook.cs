@@ -665,7 +665,7 @@ public sealed class Slus01115NativeActionHook : INativeGameActionHook
         optOuter = ReadPercentOption(in context, "stickDeadzoneOuterPercent");
         // Options are percentages: "20" becomes 0.20. Out-of-range values are clamped inside
         // ComputeRescaledAnalogVector.
-        var inner = optInner.GetValueOrDefault(25f) / 100f;
+        var inner = optInner.GetValueOrDefault(15f) / 100f;
         var outer = optOuter.GetValueOrDefault(95f) / 100f;
         var (sx, sy) = ComputeRescaledAnalogVector(rawX, rawY, inner, outer);
         outX = sx;
