@@ -17,7 +17,7 @@ internal static class LauncherCliAndContainment
     /// <summary>
     /// Options that only the launcher acts on, or that it hands to the player in its own form
     /// (BuildEffectiveForwardedArgs adds --module, --data-dir, --config and --log-dir). Every other
-    /// option is forwarded to the player as given.
+    /// option is forwarded to the player as given, the media paths made full.
     /// </summary>
     private static readonly HashSet<string> LauncherOnlyOptions = new(StringComparer.Ordinal)
     {
@@ -132,10 +132,11 @@ internal static class LauncherCliAndContainment
                         : $"Unexpected argument '{arg}'; options start with '--'.");
             }
 
-            // The option and any value it took, in their given order and form.
+            // The option and any value it took, in their given order and form; a media path is
+            // made full, as the launcher checks it, since the player starts in another folder.
             if (!LauncherOnlyOptions.Contains(arg))
             {
-                forwarded.AddRange(args[start..(i + 1)]);
+                forwarded.AddRange(arg is "--disc" or "--open" or "--preload-media" ? [arg, Path.GetFullPath(args[i])] : args[start..(i + 1)]);
             }
         }
 

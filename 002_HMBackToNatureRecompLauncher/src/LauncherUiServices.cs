@@ -646,7 +646,7 @@ internal static class LauncherLoggerAndRunner
             }
         }
 
-        var fullBase = Path.GetFullPath(baseDir);
+        var fullBase = Path.TrimEndingDirectorySeparator(Path.GetFullPath(baseDir));
         yield return Path.Combine(fullBase, "engines");
         // This is the grandparent of the base directory, for example C:\suite\games\hm gives
         // C:\suite. It is null when the base directory is too shallow.

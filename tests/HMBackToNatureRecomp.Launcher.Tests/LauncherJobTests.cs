@@ -151,6 +151,7 @@ public sealed class LauncherJobTests
     [InlineData("config", "cf/reEngine", "cf/engines")]
     [InlineData("", "", "app/base/engines")]
     [InlineData("", "", "engines")]
+    [InlineData("base/", "", "engines")] // the base dir as AppContext gives it, with a trailing separator
     public void L10_EngineFoundThroughEachSource(string source, string value, string enginesRoot)
     {
         using var t = new Bed();
@@ -161,7 +162,7 @@ public sealed class LauncherJobTests
         else if (source == "REENGINE_HOME") Bed.Env(source, t.P(value));
         else if (source == "config") t.Write("box/data/config/settings.json", $"{{\"reEngineInstallDir\":{JsonSerializer.Serialize(t.P(value))}}}");
 
-        Assert.Equal(0, t.Run(args));
+        Assert.Equal(0, source == "base/" ? Program.Run(args, t.Base + Path.DirectorySeparatorChar) : t.Run(args));
         Assert.Equal(exe, t.Started!.FileName);
     }
 
@@ -173,7 +174,7 @@ public sealed class LauncherJobTests
         var disc = t.Write("disc.cue");
 
         Assert.Equal(0, t.Run("--frames", "5", "--module", pkg, "--profile", "full", "--vsync", "--fullscreen",
-            "--data-dir", t.Data, "--open", disc, "--rumble", "off", "--wait", "--autostart", "--cdda-volume", "0.5", "--no-vsync"));
+            "--data-dir", t.Data, "--open", Path.GetRelativePath(Environment.CurrentDirectory, disc), "--rumble", "off", "--wait", "--autostart", "--cdda-volume", "0.5", "--no-vsync"));
 
         Assert.Equal(
             ["--module", pkg, "--data-dir", t.Data, "--config", t.P("box/data/config/settings.json"), "--log-dir", t.P("box/data/logs"),
