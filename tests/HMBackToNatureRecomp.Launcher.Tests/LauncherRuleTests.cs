@@ -128,6 +128,7 @@ public sealed class LauncherRuleTests
     [InlineData("0.4.x", "0.4.0", "0.4.0 r;0.4.2", "0.4.0")]
     [InlineData("0.2.x", "0.2.0", "0.2.0;0.2.1 p", "0.2.0")]
     [InlineData("0.2.x", "0.2.0", "0.2.0;0.2.1 m0.1.9", "0.2.0")]
+    [InlineData("0.4.x", "0.4.0", "0.4.0 r;0.4.2 rm0.3.9", "0.4.0")]
     [InlineData("1.2.x", "1.2.0-beta", "1.2.0-beta r;1.2.0 r;1.2.0-hf.2 r;1.2.0-hf.10 r", "1.2.0-hf.10")]
     [InlineData("0.1.x\",\"0.2.x", "0.1.0", "0.2.0;0.1.5", "0.1.5")]
     public void SideBySideEngines_ReadyPartManifestHotfixAndTrackOrder(string tracks, string min, string leaves, string expected)

@@ -1,5 +1,6 @@
 // Stand-in for the runtime suite's engine version resolver (reEngine.Core.Resolution): picks the
 // highest ready engine leaf under an engines root that a module manifest accepts.
+using System.Text.Json;
 using reEngine.Core.Manifests;
 
 namespace reEngine.Core.Resolution;
@@ -30,7 +31,9 @@ public sealed class EngineVersionResolver
     /// tracks (<see cref="RecompPackageManifest.SupportedEngineTracks"/>, else
     /// <see cref="RecompPackageManifest.CompatibleEngineTrack"/>; none given means any track), not
     /// below <see cref="RecompPackageManifest.EngineVersion"/> (blank means no minimum; an
-    /// unparsable one matches nothing), holds a <c>.ready</c> marker and a player executable. The
+    /// unparsable one matches nothing), holds a <c>.ready</c> marker and a player executable, and
+    /// its <c>engine.manifest.json</c>, if any, names a version that passes the same track and
+    /// minimum checks (an unreadable one, or one without a version, refuses the leaf). The
     /// highest version wins; on a tie, the earlier alias.
     /// </summary>
     public EngineResolutionResult ResolveForManifest(string enginesRoot, RecompPackageManifest manifest)
@@ -51,6 +54,10 @@ public sealed class EngineVersionResolver
         if (tracks.Count == 0 && !string.IsNullOrWhiteSpace(manifest.CompatibleEngineTrack))
             tracks.Add(manifest.CompatibleEngineTrack);
 
+        bool Accepts(SemVer v) =>
+            (tracks.Count == 0 || tracks.Any(t => EngineTrackMatcher.IsTrackCompatible(t, v))) &&
+            (minimum is not { } m || v.CompareTo(m) >= 0);
+
         ResolvedEngine? best = null;
         foreach (var engineId in EngineAliasCatalog.GetEquivalentIds(manifest.EngineId ?? string.Empty))
         {
@@ -62,13 +69,9 @@ public sealed class EngineVersionResolver
             // the same one wins on every file system.
             foreach (var leaf in Directory.EnumerateDirectories(aliasDir).Order(StringComparer.Ordinal))
             {
-                if (!SemVer.TryParse(Path.GetFileName(leaf), out var version))
+                if (!SemVer.TryParse(Path.GetFileName(leaf), out var version) || !Accepts(version))
                     continue;
-                if (tracks.Count > 0 && !tracks.Any(t => EngineTrackMatcher.IsTrackCompatible(t, version)))
-                    continue;
-                if (minimum is { } m && version.CompareTo(m) < 0)
-                    continue;
-                if (!File.Exists(Path.Combine(leaf, ".ready")))
+                if (!File.Exists(Path.Combine(leaf, ".ready")) || !LeafManifestAccepted(leaf, Accepts))
                     continue;
 
                 var exe = PlayerProbes.Select(p => Path.Combine(leaf, p)).FirstOrDefault(File.Exists);
@@ -81,5 +84,22 @@ public sealed class EngineVersionResolver
         }
 
         return new EngineResolutionResult(best);
+    }
+
+    private static bool LeafManifestAccepted(string leaf, Func<SemVer, bool> accepts)
+    {
+        var path = Path.Combine(leaf, "engine.manifest.json");
+        if (!File.Exists(path))
+            return true;
+        try
+        {
+            using var doc = JsonDocument.Parse(File.ReadAllText(path));
+            return doc.RootElement.TryGetProperty("version", out var v) &&
+                   SemVer.TryParse(v.GetString(), out var version) && accepts(version);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
+        {
+            return false;
+        }
     }
 }
