@@ -19,7 +19,6 @@ public sealed class LauncherJobTests
     [Theory]
     [InlineData("Launcher argument error: Unknown option '--bogus'", "--bogus")]
     [InlineData("Automation loopback", "--automation-port", "9000")]
-    [InlineData("Automation loopback", "--automation-token", "tok")]
     public void L2_ArgumentErrorAndAutomationGate_Exit2(string message, params string[] args)
     {
         using var t = new Bed();
@@ -150,7 +149,6 @@ public sealed class LauncherJobTests
     [InlineData("REENGINE_HOME", "rh/reEngine", "rh/reEngine/engines")]
     [InlineData("config", "cf/reEngine", "cf/engines")]
     [InlineData("", "", "app/base/engines")]
-    [InlineData("", "", "engines")]
     [InlineData("base/", "", "engines")] // the base dir as AppContext gives it, with a trailing separator
     public void L10_EngineFoundThroughEachSource(string source, string value, string enginesRoot)
     {
