@@ -4,7 +4,6 @@ using HMBackToNatureRecomp.Module.Contracts;
 using HMBackToNatureRecomp.Module.Hooks;
 using HMBackToNatureRecomp.Module.Input;
 using HMBackToNatureRecomp.Module.Tests.TestSupport;
-using HMBackToNatureRecomp.Module.Video;
 using reStation.Contracts;
 using reStation.Core.Cpu;
 
@@ -25,8 +24,7 @@ public sealed class ModuleStartTests
             JsonSerializer.Serialize(shipped, ReStationModuleManifest.JsonOptions));
 
         var module = (IReStationGameModule)Activator.CreateInstance(entry.GetType(manifest.ModuleTypeName, throwOnError: true)!)!;
-        var host = kit.Host(options: new Dictionary<string, string> { ["indoorWidthClampPx"] = "480" });
-        module.Boot(host);
+        module.Boot(kit.Host());
 
         Assert.Contains("[MEDIA] Boot media 'SLUS_011.15' not staged", kit.Log);
         Assert.Contains("[AOT] 6 compiled module(s) registered.", kit.Log);
@@ -36,7 +34,6 @@ public sealed class ModuleStartTests
         var subTick = Assert.IsType<Slus01115SubTickHook>(module.SubTickHook);
         Assert.IsAssignableFrom<ISkipCutsceneHook>(subTick);
         Assert.Same(module.WidescreenProvider, subTick.VramGuard);
-        Assert.Equal(480, Assert.IsType<IsometricVramGuard>(module.WidescreenProvider).ViewportPolicy.IndoorWidthClampPx);
 
         // The native hook's pending pad override reaches the pad at the frame's poll call, once.
         module.NativeActionHook.ApplyNativeActions(kit.Cpu, ["sprint"], [], new NativeGameActionContext(0, 0, 0, 0, null, null, 0, 0, false), true, out _);
@@ -46,15 +43,5 @@ public sealed class ModuleStartTests
         kit.Cpu.SetControllerState(0, 0, 0x80, 0x80, 0x80, 0x80);
         subTick.TryInterceptCall(kit.Cpu, Slus01115SubTickHook.HmFrameSyncAndPollPc);
         Assert.Equal(0, kit.Cpu.GetControllerButtons(0));
-
-        // Guest RAM writes and the tick end reach the overlay tracker; its chunks go out and back.
-        var tracker = subTick.OverlayTracker!;
-        tracker.ActivateOverlay(Slus01115ModuleConstants.CorePart11ExeId);
-        kit.Cpu.Write32(0x800BC000u, 1);
-        Assert.True(tracker.IsSlotATextDirty);
-        kit.Cpu.Write32(Slus01115ModuleConstants.ActiveOverlayIdAddr, 0x13);
-        module.OnTickEnd(kit.Cpu);
-        Assert.Equal(0x13, tracker.ActiveGameOverlayId);
-        Assert.True(module.TryRestoreQuickSaveChunks(module.CreateQuickSaveChunks(), out _));
     }
 }

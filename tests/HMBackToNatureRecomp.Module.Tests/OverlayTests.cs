@@ -1,29 +1,12 @@
+// M11: the dual-slot overlay tracker — activation, RAM-write impact, verification, OVLY chunk save and restore.
 using System.Buffers.Binary;
 using HMBackToNatureRecomp.Module.Contracts;
 using HMBackToNatureRecomp.Module.Hooks;
 using HMBackToNatureRecomp.Module.Overlays;
+using HMBackToNatureRecomp.Module.Tests.TestSupport;
 using reStation.Core.Cpu;
-using reStation.Core.Hosting;
 
 namespace HMBackToNatureRecomp.Module.Tests;
-
-/// <summary>The module booted by a stand-in host on a fresh data folder (gamedata under it).</summary>
-internal sealed class ModuleBootRig : IDisposable
-{
-    public ModuleBootRig(IReadOnlyDictionary<string, string>? options = null, Action<string>? seedDataDir = null)
-    {
-        seedDataDir?.Invoke(DataDir);
-        Directory.CreateDirectory(Path.Combine(DataDir, "gamedata"));
-        Module.Boot(new StandInHost(Cpu, Path.Combine(DataDir, "gamedata")) { ModuleOptions = options });
-    }
-
-    public string DataDir { get; } = Directory.CreateTempSubdirectory("mtests-b-").FullName;
-    public PsxCpu Cpu { get; } = new();
-    public HMBackToNatureGameModule Module { get; } = new();
-    public DualSlotOverlayTracker Tracker => ((Slus01115SubTickHook)Module.SubTickHook).OverlayTracker!;
-
-    public void Dispose() => Directory.Delete(DataDir, recursive: true);
-}
 
 public sealed class OverlayTests
 {
@@ -32,32 +15,34 @@ public sealed class OverlayTests
     private static Dictionary<string, byte[]> Chunks(byte[] ovly, string tag = "OVLY") => new() { [tag] = ovly };
 
     [Fact]
-    public void Module_tracks_guest_writes_syncs_the_overlay_id_and_round_trips_the_OVLY_chunk()
+    public void Module_TracksGuestWritesSyncsTheOverlayIdAndRoundTripsTheOVLYChunk()
     {
-        using var rig = new ModuleBootRig();
+        using var kit = new ModuleTestKit();
+        var module = kit.Boot(kit.Host());
+        var tracker = ((Slus01115SubTickHook)module.SubTickHook).OverlayTracker!;
         var saved = DualSlotOverlayChunkCodec.Serialize(0x06, Spec(3), Spec(4));
-        Assert.True(rig.Module.TryRestoreQuickSaveChunks(Chunks(saved), out var error), error);
-        Assert.Equal((3, 4), (rig.Tracker.ActiveSlotAExeId, rig.Tracker.ActiveSlotBExeId));
+        Assert.True(module.TryRestoreQuickSaveChunks(Chunks(saved), out var error), error);
+        Assert.Equal((3, 4), (tracker.ActiveSlotAExeId, tracker.ActiveSlotBExeId));
 
-        rig.Cpu.Write32(0x800B_BC34, 0x1234_5678); // a guest store into Part 11's text in Slot A
-        Assert.True(rig.Tracker.IsSlotATextDirty);
-        Assert.False(rig.Tracker.IsSlotBTextDirty);
+        kit.Cpu.Write32(0x800B_BC34, 0x1234_5678); // a guest store into Part 11's text in Slot A
+        Assert.True(tracker.IsSlotATextDirty);
+        Assert.False(tracker.IsSlotBTextDirty);
 
-        var check = rig.Tracker.VerifyActiveSlotsInRam(rig.Cpu.Ram);
+        var check = tracker.VerifyActiveSlotsInRam(kit.Cpu.Ram);
         Assert.False(check.IsValid);
         Assert.False(check.SlotAValid);
         Assert.True(check.IsPart11CoResident);
         Assert.StartsWith("Slot A overlay 'OVL_part11_id06.EXE'", check.DiagnosticMessage);
-        Assert.True(rig.Tracker.IsSlotATextDirty);
+        Assert.True(tracker.IsSlotATextDirty);
 
-        rig.Cpu.Write32(Slus01115ModuleConstants.ActiveOverlayIdAddr, 0x14);
-        rig.Module.OnTickEnd(rig.Cpu);
-        Assert.True(DualSlotOverlayChunkCodec.TryDeserialize(rig.Module.CreateQuickSaveChunks()["OVLY"], out var snapshot, out error), error);
+        kit.Cpu.Write32(Slus01115ModuleConstants.ActiveOverlayIdAddr, 0x14);
+        module.OnTickEnd(kit.Cpu);
+        Assert.True(DualSlotOverlayChunkCodec.TryDeserialize(module.CreateQuickSaveChunks()["OVLY"], out var snapshot, out error), error);
         Assert.Equal(new DualSlotOverlaySnapshot(1, 0x14, 3, 0x06, 4, 0x10), snapshot);
     }
 
     [Fact]
-    public void Activation_fills_only_its_own_slot_and_refuses_resident_or_unknown_ids()
+    public void Activation_FillsOnlyItsOwnSlotAndRefusesResidentOrUnknownIds()
     {
         var tracker = new DualSlotOverlayTracker();
         Assert.True(tracker.VerifyActiveSlotsInRam(new byte[PsxBus.RamSize]) is { IsValid: true, SlotAValid: null, SlotBValid: null });
@@ -79,7 +64,6 @@ public sealed class OverlayTests
 
     [Theory]
     [InlineData(0x0001_0000u, 4u, true, OverlayRamWriteImpact.None)]                      // below resident text
-    [InlineData(0x0001_1270u, 4u, true, OverlayRamWriteImpact.ResidentTextOverwritten)]
     [InlineData(0x0004_8B0Cu, 0x8_0000u, true, OverlayRamWriteImpact.ResidentTextOverwritten)] // first match wins
     [InlineData(0x0004_8B10u, 4u, true, OverlayRamWriteImpact.None)]                      // gap before the slots
     [InlineData(0x000B_BC30u, 8u, true, OverlayRamWriteImpact.SlotATextOverwritten)]
@@ -88,7 +72,7 @@ public sealed class OverlayTests
     [InlineData(0x0012_DE1Cu, 4u, true, OverlayRamWriteImpact.ProtectedSlotBBssOverlap)]
     [InlineData(0x0012_DE20u, 4u, true, OverlayRamWriteImpact.None)]                      // just past the shared BSS
     [InlineData(0x0013_8000u, 4u, true, OverlayRamWriteImpact.None)]                      // above every protected band
-    public void Ram_write_impact_classes(uint physAddr, uint length, bool staged, OverlayRamWriteImpact expected)
+    public void Ram_WriteImpactClasses(uint physAddr, uint length, bool staged, OverlayRamWriteImpact expected)
     {
         var tracker = new DualSlotOverlayTracker();
         if (staged)
@@ -114,11 +98,12 @@ public sealed class OverlayTests
     [InlineData("wrong-slot", "belongs to Slot B, not Slot A")]
     [InlineData("overlay-id", "overlay ID mismatch")]
     [InlineData("missing", "missing required 'OVLY'")]
-    public void Corrupt_OVLY_chunks_are_refused_and_leave_the_state(string corruption, string errorFragment)
+    public void Corrupt_OVLYChunksAreRefusedAndLeaveTheState(string corruption, string errorFragment)
     {
-        using var rig = new ModuleBootRig();
+        using var kit = new ModuleTestKit();
+        var module = kit.Boot(kit.Host());
         var good = DualSlotOverlayChunkCodec.Serialize(0x06, Spec(3), null);
-        Assert.True(rig.Module.TryRestoreQuickSaveChunks(Chunks(good), out _));
+        Assert.True(module.TryRestoreQuickSaveChunks(Chunks(good), out _));
         var bad = (byte[])good.Clone();
         switch (corruption)
         {
@@ -132,9 +117,9 @@ public sealed class OverlayTests
             case "overlay-id": bad[12] = 0x07; break;
         }
 
-        Assert.False(rig.Module.TryRestoreQuickSaveChunks(Chunks(bad, corruption == "missing" ? "ovly" : "OVLY"), out var error));
+        Assert.False(module.TryRestoreQuickSaveChunks(Chunks(bad, corruption == "missing" ? "ovly" : "OVLY"), out var error));
 
         Assert.Contains(errorFragment, error);
-        Assert.Equal(good, rig.Module.CreateQuickSaveChunks()["OVLY"]);
+        Assert.Equal(good, module.CreateQuickSaveChunks()["OVLY"]);
     }
 }

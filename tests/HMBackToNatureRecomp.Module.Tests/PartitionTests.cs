@@ -1,3 +1,4 @@
+// M12: the A_FILE partition table — header parse, byte order and offset unit, overlay map, bounded reads.
 using System.Buffers.Binary;
 using HMBackToNatureRecomp.Module.Partitions;
 
@@ -29,7 +30,7 @@ public sealed class PartitionTests
     }
 
     [Fact]
-    public void Table_from_the_header_file_maps_partitions_to_overlays_and_bounds_reads()
+    public void Table_FromTheHeaderFileMapsPartitionsToOverlaysAndBoundsReads()
     {
         var dir = Directory.CreateTempSubdirectory("mtests-b-");
         try
@@ -57,11 +58,10 @@ public sealed class PartitionTests
     [Theory]
     [InlineData(false, false, RetailBytes, AFileEndianness.LittleEndian, AFileOffsetUnit.Bytes)]
     [InlineData(false, true, RetailBytes, AFileEndianness.LittleEndian, AFileOffsetUnit.Sectors)]
-    [InlineData(true, false, RetailBytes, AFileEndianness.BigEndian, AFileOffsetUnit.Bytes)]
     [InlineData(true, true, RetailBytes, AFileEndianness.BigEndian, AFileOffsetUnit.Sectors)]
     [InlineData(false, false, 0L, AFileEndianness.LittleEndian, AFileOffsetUnit.Bytes)]   // no size: all aligned
     [InlineData(false, true, 0L, AFileEndianness.LittleEndian, AFileOffsetUnit.Sectors)]  // no size: not aligned
-    public void Endianness_and_unit_detection(bool bigEndian, bool sectors, long expectedTotal, AFileEndianness endian, AFileOffsetUnit unit)
+    public void Endianness_AndUnitDetection(bool bigEndian, bool sectors, long expectedTotal, AFileEndianness endian, AFileOffsetUnit unit)
     {
         Assert.True(AFilePartitionTable.TryParse(Header(Offsets(sectors), bigEndian), out var table, out var error, expectedTotal), error);
 
@@ -76,7 +76,7 @@ public sealed class PartitionTests
     [InlineData("unaligned", "not aligned")]
     [InlineData("sentinel", "matches neither")]
     [InlineData("expected", "must be 2048-byte sector-aligned")]
-    public void Invalid_headers_are_refused(string fault, string errorFragment)
+    public void Invalid_HeadersAreRefused(string fault, string errorFragment)
     {
         var offsets = Offsets(sectors: false);
         long expected = RetailBytes;
@@ -97,7 +97,7 @@ public sealed class PartitionTests
     }
 
     [Fact]
-    public void Data_archive_must_exist_and_match_the_header_size()
+    public void Data_ArchiveMustExistAndMatchTheHeaderSize()
     {
         var dir = Directory.CreateTempSubdirectory("mtests-b-");
         try

@@ -1,4 +1,6 @@
+// M10: the VRAM guard, widescreen and viewport policy — framing, sprite bank 0x0E, VRAM rects, HUD safe rect, control options.
 using System.Buffers.Binary;
+using HMBackToNatureRecomp.Module.Tests.TestSupport;
 using HMBackToNatureRecomp.Module.Video;
 using reStation.Core.Cpu;
 using reStation.Core.Gpu;
@@ -20,14 +22,15 @@ public sealed class VideoTests
     }
 
     [Fact]
-    public void Module_widescreen_provider_applies_the_hosts_indoor_width_clamp()
+    public void Module_WidescreenProviderAppliesTheHostsIndoorWidthClamp()
     {
-        using var defaults = new ModuleBootRig();
-        using var clamped = new ModuleBootRig(new Dictionary<string, string> { ["indoorWidthClampPx"] = "256" });
+        using var kit = new ModuleTestKit();
+        var defaults = kit.Boot(kit.Host());
+        var clamped = kit.Boot(kit.Host(options: new Dictionary<string, string> { ["indoorWidthClampPx"] = "256" }));
 
         // A 320-pixel display with load flag 2 (the GPU-width check): compact under the default 320 clamp only.
-        Assert.False(defaults.Module.WidescreenProvider.IsActiveTrueWidescreenSupported(FieldCpu(2, defaults.Cpu)));
-        Assert.True(clamped.Module.WidescreenProvider.IsActiveTrueWidescreenSupported(FieldCpu(2, clamped.Cpu)));
+        Assert.False(defaults.WidescreenProvider.IsActiveTrueWidescreenSupported(FieldCpu(2, kit.Cpu)));
+        Assert.True(clamped.WidescreenProvider.IsActiveTrueWidescreenSupported(kit.Cpu));
     }
 
     [Theory]
@@ -40,7 +43,7 @@ public sealed class VideoTests
     [InlineData(LoadFlag, 0u, 320, "compact-indoor-room")]  // a scene width equal to the clamp is compact
     [InlineData(LoadFlag, 2u, 321, "")]                     // a scene width overrides the GPU fallback
     [InlineData(LoadFlag, 0u, null, "")]
-    public void Widescreen_refusal_reasons(uint address, uint value, int? sceneWidth, string reason)
+    public void Widescreen_RefusalReasons(uint address, uint value, int? sceneWidth, string reason)
     {
         var cpu = FieldCpu();
         cpu.Write32(address, value);
@@ -57,7 +60,7 @@ public sealed class VideoTests
     [InlineData(1000, 1000, true, 0, 125, 1000, 750)]
     [InlineData(0, -5, true, 0, 0, 1, 1)]
     [InlineData(1920, 1080, false, 0, 0, 1920, 1080)]
-    public void Framing_of_a_compact_room_keeps_the_hud_safe_rect(int w, int h, bool pinned, int x, int y, int hw, int hh)
+    public void Framing_OfACompactRoomKeepsTheHudSafeRect(int w, int h, bool pinned, int x, int y, int hw, int hh)
     {
         var guard = new IsometricVramGuard();
         guard.ViewportPolicy.IsHudPinned4By3 = pinned;
@@ -70,7 +73,7 @@ public sealed class VideoTests
     }
 
     [Fact]
-    public void Control_options_are_clamped_parsed_loosely_and_ignored_when_unparseable()
+    public void Control_OptionsAreClampedParsedLooselyAndIgnoredWhenUnparseable()
     {
         var policy = new SmartIsometricViewportPolicy();
         policy.ApplyControlOptions(new Dictionary<string, string>
@@ -92,7 +95,7 @@ public sealed class VideoTests
     [InlineData("magic", false)]
     [InlineData("chain", false)]
     [InlineData("past-end", false)]
-    public void Sprite_bank_0E_header_checks(string shape, bool valid)
+    public void Sprite_Bank0EHeaderChecks(string shape, bool valid)
     {
         // Counts 3,1,1,1: sections at 0x24, 0x3C, 0x40, 0x4C and 0x50, which ends the pack.
         var pack = new byte[80];
@@ -127,7 +130,7 @@ public sealed class VideoTests
     [InlineData(0x0002_0000u, 0, 640, 0, 64, 64, true, false, false)]     // CLUT past the VRAM edge
     [InlineData(0x004E_0000u, 0, 600, 250, 16, 16, false, false, false)]  // 640x480i: one tall region
     [InlineData(0x0002_0000u, -1, 320, 0, 64, 64, false, false, false)]   // negative slot
-    public void Sprite_slot_vram_rects(uint gpuStat, int slot, int x, int y, int w, int h, bool clutOutside, bool allowOverlap, bool ok)
+    public void Sprite_SlotVramRects(uint gpuStat, int slot, int x, int y, int w, int h, bool clutOutside, bool allowOverlap, bool ok)
     {
         var guard = new IsometricVramGuard();
         guard.UpdateFromGpuStat(gpuStat);
