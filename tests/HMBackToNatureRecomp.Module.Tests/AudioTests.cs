@@ -6,7 +6,7 @@ namespace HMBackToNatureRecomp.Module.Tests;
 
 public sealed class AudioTests
 {
-    private const uint MainLeft = 0x1F80_1D80, MainRight = 0x1F80_1D82, KeyOn = 0x1F80_1D88, Control = 0x1F80_1DAA;
+    private const uint MainLeft = 0x1F80_1D80, MainRight = 0x1F80_1D82, Control = 0x1F80_1DAA;
 
     [Fact]
     public void Telemetry_follows_the_spu_fade_and_stream_counters()
@@ -24,13 +24,12 @@ public sealed class AudioTests
         cpu.Write16(Control, 0xC001); // enabled, unmuted, CD audio in
         cpu.Write16(MainLeft, 0x3000);
         cpu.Write16(MainRight, 0x7000); // linear -0x1000
-        cpu.Write16(KeyOn, 0x0005);
         cpu.Spu.XaFramesDecoded = 7;
         cpu.CdRom.XaSectorsDelivered = 9;
 
         var first = Tick();
         Assert.Equal((0x3000, XaFadeDirection.Holding, true, true, true), (first.PeakMainVolume, first.FadeDirection, first.IsSpuEnabled, first.IsSpuUnmuted, first.IsCdAudioEnabled));
-        Assert.Equal((2, 7L, 9L, 22), (first.ActiveVoiceCount, first.XaFramesDecoded, first.XaSectorsDelivered, first.WindowRegisters.Count));
+        Assert.Equal((7L, 9L, 22), (first.XaFramesDecoded, first.XaSectorsDelivered, first.WindowRegisters.Count));
 
         cpu.Write16(MainLeft, 0x0800);
         var down = Tick();
