@@ -48,8 +48,7 @@ public sealed class AudioTests
     }
 
     [Theory]
-    [InlineData(2336, 0x64, 0x05, false, true)]   // real-time audio, stereo 18900 Hz 4-bit
-    [InlineData(2336, 0x64, 0x45, false, true)]   // coding bit 6 is emphasis: still stereo
+    [InlineData(2336, 0x64, 0x45, false, true)]   // real-time audio, stereo 18900 Hz 4-bit; coding bit 6 is emphasis
     [InlineData(2336, 0x24, 0x02, false, true)]   // not real-time: coding info is not checked
     [InlineData(2352, 0x64, 0x05, false, false)]  // a whole raw sector
     [InlineData(2336, 0x64, 0x05, true, false)]   // the two subheader copies differ

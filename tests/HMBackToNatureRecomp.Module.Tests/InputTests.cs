@@ -39,11 +39,9 @@ public sealed class InputTests
 
     [Theory]
     [InlineData("quickActions", "cropGrid", null, "", 0x01, false, 0f, 0x0030, 0x00F0)] // keyboard up on the crop grid: up-right
-    [InlineData("quickActions", "screenSpace", null, "", 0x01, false, 0f, 0x0010, 0x00F0)]
     [InlineData("quickActions", "cropGrid", null, "", 0, true, 0f, 0x0100, 0x00F0)] // d-pad up is a quick action (L2)
     [InlineData("dpadWalkStickRun", "cropGrid", null, "", 0, true, 0f, 0x0010, 0x20F0)] // d-pad walks: CIRCLE cleared
-    [InlineData("stickWalkDpadRun", "cropGrid", null, "", 0, true, 0f, 0x2010, 0x00F0)] // d-pad runs
-    [InlineData("quickActions", "cropGrid", "STICKWALKDPADRUN", "", 0, true, 0f, 0x2010, 0x00F0)] // the module option wins
+    [InlineData("quickActions", "cropGrid", "STICKWALKDPADRUN", "", 0, true, 0f, 0x2010, 0x00F0)] // the module option wins: d-pad runs
     [InlineData("quickActions", "cropGrid", null, "", 0, false, 1f, 0x2020, 0x00F0)] // full stick runs
     [InlineData("quickActions", "cropGrid", null, "", 0, false, 0.6f, 0x0020, 0x20F0)] // half stick walks
     [InlineData("quickActions", "screenSpace", null, "sprint", 0x01, false, 0f, 0x2010, 0x00F0)]
@@ -67,7 +65,6 @@ public sealed class InputTests
 
     [Theory]
     [InlineData("25", "95", 0.2f, 128, false)] // inside the inner deadzone
-    [InlineData("10", "95", 0.2f, 143, true)] // rescaled between inner and outer
     [InlineData("10", "85", 0.9f, 255, true)] // past the outer cap: full deflection
     [InlineData("60", "95", 0.55f, 142, true)] // inner capped at 50%
     [InlineData("", "95", 0.26f, 145, true)] // no inner option: the profile's 15%

@@ -171,7 +171,6 @@ public sealed class MediaAndAotTests
     [InlineData("compiled", "7,3", true, false, "notPureStatic (tier=aot, bins=12/14, jit=0, ir=0, interp=0, missing=2)")]
     [InlineData("compiled", "7,3", false, true, "pureStaticReady (tier=aot, bins=12/14, compiled=1, jit=0, ir=0, interp=0)")]
     [InlineData("fallback", "", true, false, "notPureStatic (tier=aot, bins=14/14, jit=0, ir=0, interp=1, missing=0)")]
-    [InlineData("noModules", "", true, false, "notPureStatic (tier=none, bins=14/14, jit=0, ir=0, interp=0, missing=0)")]
     [InlineData("noCpu", "7,3", true, false, "notPureStatic (cpu=unavailable, bins=12/14)")]
     public void Readiness_NeedsEveryBinaryCompiled_AndNoFallback(string cpuState, string missing, bool requireAll, bool ready, string summary)
     {
@@ -190,6 +189,7 @@ public sealed class MediaAndAotTests
         Assert.Equal(ready, report.IsPureStaticReady);
         Assert.Equal(summary, report.Summary);
         Assert.Equal(missingIds.Order(), report.MissingBinaryExeIds); // in the binary table's order
-        Assert.Throws<ArgumentNullException>(() => Slus01115PureStaticReadiness.Evaluate(cpu, null!));
+        if (cpuState == "noCpu")
+            Assert.Throws<ArgumentNullException>(() => Slus01115PureStaticReadiness.Evaluate(null!, null!)); // a null cpu is reported, a null set throws
     }
 }

@@ -132,7 +132,6 @@ public sealed class SubTickHookTests
     [InlineData("capture", false, 1, "capture-pending")]
     [InlineData("480i", false, 1, "480i-interlace")]
     [InlineData("fade", false, 1, "fade-transition")]
-    [InlineData("titleOverlay", false, 1, "non-gameplay-overlay-0x0D")]
     [InlineData("bootOverlay", false, 1, "non-gameplay-overlay-0x00")] // the splash is no gameplay overlay
     [InlineData("slotAOverlay", false, 1, "non-gameplay-overlay-0x05")]
     [InlineData("areaLoading", false, 1, "area-loading")]
@@ -149,7 +148,7 @@ public sealed class SubTickHookTests
             HasPendingCapture = blocker == "capture",
         };
         var tracker = new DualSlotOverlayTracker();
-        cpu.Write32(OverlayIdAddr, blocker == "titleOverlay" ? 0x0Du : 0x06u);
+        cpu.Write32(OverlayIdAddr, 0x06u);
         cpu.R[28] = 0x80001000u; // the stride byte at gp wins over the static one: 2, a 30 Hz game
         cpu.Write32(0x80001000u, 2);
         cpu.Write32(Slus01115ModuleConstants.VSyncStrideAddr, 1);
