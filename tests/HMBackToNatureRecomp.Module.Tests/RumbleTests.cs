@@ -1,3 +1,4 @@
+// M9: the rumble observation the module takes at each tick end.
 using HMBackToNatureRecomp.Module.Input;
 using HMBackToNatureRecomp.Module.Tests.TestSupport;
 using reStation.Core.Cpu;
@@ -8,7 +9,7 @@ namespace HMBackToNatureRecomp.Module.Tests;
 public sealed class RumbleTests
 {
     [Fact]
-    public void Tick_end_reads_the_port_0_motors_and_counts_active_ticks()
+    public void TickEnd_ReadsThePort0MotorsAndCountsActiveTicks()
     {
         using var kit = new ModuleTestKit();
         var cpu = kit.Cpu;
@@ -27,7 +28,7 @@ public sealed class RumbleTests
     [Theory]
     [InlineData(false, false)] // rumble off: motors read zero, nothing counted
     [InlineData(true, true)]   // a render pass inside the tick: the tick is not counted twice
-    public void Gated_or_render_pass_observation_does_not_count(bool enabled, bool inSubTickRender)
+    public void GatedOrRenderPassObservation_DoesNotCount(bool enabled, bool inSubTickRender)
     {
         var cpu = new PsxCpu();
         var rumble = new Slus01115HapticRumbleController();
