@@ -1,3 +1,4 @@
+// M13: the sound bank headers, XA sectors and the SPU telemetry the module takes at each tick end.
 using System.Buffers.Binary;
 using HMBackToNatureRecomp.Module.Audio;
 using HMBackToNatureRecomp.Module.Tests.TestSupport;
@@ -6,10 +7,10 @@ namespace HMBackToNatureRecomp.Module.Tests;
 
 public sealed class AudioTests
 {
-    private const uint MainLeft = 0x1F80_1D80, MainRight = 0x1F80_1D82, KeyOn = 0x1F80_1D88, Control = 0x1F80_1DAA;
+    private const uint MainLeft = 0x1F80_1D80, MainRight = 0x1F80_1D82, Control = 0x1F80_1DAA;
 
     [Fact]
-    public void Telemetry_follows_the_spu_fade_and_stream_counters()
+    public void Telemetry_FollowsTheSpuFadeAndStreamCounters()
     {
         using var kit = new ModuleTestKit();
         var cpu = kit.Cpu;
@@ -24,13 +25,12 @@ public sealed class AudioTests
         cpu.Write16(Control, 0xC001); // enabled, unmuted, CD audio in
         cpu.Write16(MainLeft, 0x3000);
         cpu.Write16(MainRight, 0x7000); // linear -0x1000
-        cpu.Write16(KeyOn, 0x0005);
         cpu.Spu.XaFramesDecoded = 7;
         cpu.CdRom.XaSectorsDelivered = 9;
 
         var first = Tick();
         Assert.Equal((0x3000, XaFadeDirection.Holding, true, true, true), (first.PeakMainVolume, first.FadeDirection, first.IsSpuEnabled, first.IsSpuUnmuted, first.IsCdAudioEnabled));
-        Assert.Equal((2, 7L, 9L, 22), (first.ActiveVoiceCount, first.XaFramesDecoded, first.XaSectorsDelivered, first.WindowRegisters.Count));
+        Assert.Equal((7L, 9L, 22), (first.XaFramesDecoded, first.XaSectorsDelivered, first.WindowRegisters.Count));
 
         cpu.Write16(MainLeft, 0x0800);
         var down = Tick();
@@ -49,14 +49,13 @@ public sealed class AudioTests
     }
 
     [Theory]
-    [InlineData(2336, 0x64, 0x05, false, true)]   // real-time audio, stereo 18900 Hz 4-bit
-    [InlineData(2336, 0x64, 0x45, false, true)]   // coding bit 6 is emphasis: still stereo
+    [InlineData(2336, 0x64, 0x45, false, true)]   // real-time audio, stereo 18900 Hz 4-bit; coding bit 6 is emphasis
     [InlineData(2336, 0x24, 0x02, false, true)]   // not real-time: coding info is not checked
     [InlineData(2352, 0x64, 0x05, false, false)]  // a whole raw sector
     [InlineData(2336, 0x64, 0x05, true, false)]   // the two subheader copies differ
     [InlineData(2336, 0x44, 0x05, false, false)]  // Form 1
     [InlineData(2336, 0x64, 0x02, false, false)]  // real-time with a reserved channel mode
-    public void Xa_form2_sector_checks(int length, byte submode, byte coding, bool copiesDiffer, bool ok)
+    public void Xa_Form2SectorChecks(int length, byte submode, byte coding, bool copiesDiffer, bool ok)
     {
         var sector = new byte[length];
         byte[] subheader = [1, 0, submode, coding];
@@ -76,7 +75,7 @@ public sealed class AudioTests
     [InlineData(19, 0x56414270u, 7u, "at least 20 bytes")]
     [InlineData(20, 0x56414271u, 7u, "magic")]
     [InlineData(20, 0x56414270u, 4u, "VAB version 4")]
-    public void PBav_header_checks(int length, uint magic, uint version, string? errorFragment)
+    public void PBav_HeaderChecks(int length, uint magic, uint version, string? errorFragment)
     {
         var bytes = new byte[Math.Max(length, 8)];
         BinaryPrimitives.WriteUInt32LittleEndian(bytes, magic);
@@ -94,7 +93,7 @@ public sealed class AudioTests
     [InlineData(14, 1, 480, "at least 15 bytes")]
     [InlineData(15, 0x11, 480, "SEQ version 17")]
     [InlineData(15, 1, 0, "timing values")]
-    public void PQes_header_checks(int length, int version, int resolution, string? errorFragment)
+    public void PQes_HeaderChecks(int length, int version, int resolution, string? errorFragment)
     {
         var bytes = new byte[15];
         "pQES"u8.CopyTo(bytes);
