@@ -55,7 +55,7 @@ public sealed class AudioTests
     [InlineData(2336, 0x64, 0x05, true, false)]   // the two subheader copies differ
     [InlineData(2336, 0x44, 0x05, false, false)]  // Form 1
     [InlineData(2336, 0x64, 0x02, false, false)]  // real-time with a reserved channel mode
-    public void Xa_Form2SectorChecks(int length, byte submode, byte coding, bool copiesDiffer, bool ok)
+    public void XaForm2Sector_Checks(int length, byte submode, byte coding, bool copiesDiffer, bool ok)
     {
         var sector = new byte[length];
         byte[] subheader = [1, 0, submode, coding];
@@ -75,7 +75,7 @@ public sealed class AudioTests
     [InlineData(19, 0x56414270u, 7u, "at least 20 bytes")]
     [InlineData(20, 0x56414271u, 7u, "magic")]
     [InlineData(20, 0x56414270u, 4u, "VAB version 4")]
-    public void PBav_HeaderChecks(int length, uint magic, uint version, string? errorFragment)
+    public void PBavHeader_Checks(int length, uint magic, uint version, string? errorFragment)
     {
         var bytes = new byte[Math.Max(length, 8)];
         BinaryPrimitives.WriteUInt32LittleEndian(bytes, magic);
@@ -93,7 +93,7 @@ public sealed class AudioTests
     [InlineData(14, 1, 480, "at least 15 bytes")]
     [InlineData(15, 0x11, 480, "SEQ version 17")]
     [InlineData(15, 1, 0, "timing values")]
-    public void PQes_HeaderChecks(int length, int version, int resolution, string? errorFragment)
+    public void PQesHeader_Checks(int length, int version, int resolution, string? errorFragment)
     {
         var bytes = new byte[15];
         "pQES"u8.CopyTo(bytes);

@@ -35,7 +35,7 @@ public sealed class MigrationTests : IDisposable
     }
 
     [Fact]
-    public void Module_BootMigratesTheLegacyDiscManifest()
+    public void ModuleBoot_MigratesTheLegacyDiscManifest()
     {
         using var kit = new ModuleTestKit();
         Put(Path.Combine(kit.GameDataDir, "disc_manifest.json"), LegacyManifest);
@@ -52,7 +52,7 @@ public sealed class MigrationTests : IDisposable
     }
 
     [Fact]
-    public void Module_BootCopiesLegacyMemoryCardsAndQuickSaves()
+    public void ModuleBoot_CopiesLegacyMemoryCardsAndQuickSaves()
     {
         using var kit = new ModuleTestKit();
         Put(Path.Combine(kit.DataDir, "saves/memcard_hmbacktonature-recomp_slot1.mcr"), "card");
@@ -68,7 +68,7 @@ public sealed class MigrationTests : IDisposable
     }
 
     [Fact]
-    public void Save_CandidatesFollowNameOrderSkipEmptyFilesAndCopyOnce()
+    public void SaveCandidates_FollowNameOrderSkipEmptyFilesAndCopyOnce()
     {
         Put("profile/memcards/memcard_SLUS-01115_slot1.mcr", "serial-card");
         Put("profile/saves/memcard_hmbacktonature-recomp_slot1.mcr", "legacy-card");
@@ -99,7 +99,7 @@ public sealed class MigrationTests : IDisposable
     [InlineData("C:rom", null)]
     [InlineData("\\\\server\\share\\rom", null)]
     [InlineData("./;1", null)]
-    public void Preload_PathsAreMadeRelativeOrRefused(string raw, string? expected)
+    public void PreloadPaths_AreMadeRelativeOrRefused(string raw, string? expected)
     {
         if (expected is null)
         {
@@ -118,7 +118,7 @@ public sealed class MigrationTests : IDisposable
     [InlineData("data/rom/r.cue|gamedata/g.iso", null, "gamedata/g.iso")]                // gamedata before the preload dir
     [InlineData("data/rom/r.cue", null, "data/rom/r.cue")]
     [InlineData("gamedata/disc/m.bin|gamedata/a.cue", "disc/m.bin", "gamedata/disc/m.bin")] // an existing manifest path wins
-    public void Primary_ImagePickOrder(string files, string? manifestPath, string expected)
+    public void PrimaryImage_PickOrder(string files, string? manifestPath, string expected)
     {
         foreach (var file in files.Split('|')) Put(file, "image");
         var legacy = new JsonObject { ["moduleId"] = "hmbacktonature-recomp" };
@@ -133,7 +133,7 @@ public sealed class MigrationTests : IDisposable
     [Theory]
     [InlineData("../outside.cue")]
     [InlineData("/elsewhere/outside.cue")]
-    public void Manifest_ImagePathsOutsideTheDataFolderAreRefused(string primary)
+    public void ManifestImagePathsOutsideTheDataFolder_AreRefused(string primary)
     {
         var text = new JsonObject { ["moduleId"] = "hmbacktonature-recomp", ["primaryImagePath"] = primary }.ToJsonString();
         Put("gamedata/disc_manifest.json", text);
@@ -143,7 +143,7 @@ public sealed class MigrationTests : IDisposable
     }
 
     [Fact]
-    public void Module_BootLogsARefusedManifestPathAndGoesOn()
+    public void ModuleBoot_LogsARefusedManifestPathAndGoesOn()
     {
         using var kit = new ModuleTestKit();
         var text = new JsonObject { ["moduleId"] = "hmbacktonature-recomp", ["preloadRomDir"] = "../../etc" }.ToJsonString();
@@ -160,7 +160,7 @@ public sealed class MigrationTests : IDisposable
     [Theory]
     [InlineData("current", "[DISC_METADATA_INVALID]")]
     [InlineData("{", "[DISC_MANIFEST_CORRUPT]")]
-    public void Current_OrUnreadableManifestsAreLeftAlone(string kind, string warningTag)
+    public void CurrentOrUnreadableManifests_AreLeftAlone(string kind, string warningTag)
     {
         Put("gamedata/disc.cue", "image");
         var text = kind == "current"

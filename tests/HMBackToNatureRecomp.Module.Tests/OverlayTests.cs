@@ -72,7 +72,7 @@ public sealed class OverlayTests
     [InlineData(0x0012_DE1Cu, 4u, true, OverlayRamWriteImpact.ProtectedSlotBBssOverlap)]
     [InlineData(0x0012_DE20u, 4u, true, OverlayRamWriteImpact.None)]                      // just past the shared BSS
     [InlineData(0x0013_8000u, 4u, true, OverlayRamWriteImpact.None)]                      // above every protected band
-    public void Ram_WriteImpactClasses(uint physAddr, uint length, bool staged, OverlayRamWriteImpact expected)
+    public void RamWrite_ImpactClasses(uint physAddr, uint length, bool staged, OverlayRamWriteImpact expected)
     {
         var tracker = new DualSlotOverlayTracker();
         if (staged)
@@ -98,7 +98,7 @@ public sealed class OverlayTests
     [InlineData("wrong-slot", "belongs to Slot B, not Slot A")]
     [InlineData("overlay-id", "overlay ID mismatch")]
     [InlineData("missing", "missing required 'OVLY'")]
-    public void Corrupt_OVLYChunksAreRefusedAndLeaveTheState(string corruption, string errorFragment)
+    public void CorruptOVLYChunks_AreRefusedAndLeaveTheState(string corruption, string errorFragment)
     {
         using var kit = new ModuleTestKit();
         var module = kit.Boot(kit.Host());

@@ -30,7 +30,7 @@ public sealed class PartitionTests
     }
 
     [Fact]
-    public void Table_FromTheHeaderFileMapsPartitionsToOverlaysAndBoundsReads()
+    public void TableFromTheHeaderFile_MapsPartitionsToOverlaysAndBoundsReads()
     {
         var dir = Directory.CreateTempSubdirectory("mtests-b-");
         try
@@ -61,7 +61,7 @@ public sealed class PartitionTests
     [InlineData(true, true, RetailBytes, AFileEndianness.BigEndian, AFileOffsetUnit.Sectors)]
     [InlineData(false, false, 0L, AFileEndianness.LittleEndian, AFileOffsetUnit.Bytes)]   // no size: all aligned
     [InlineData(false, true, 0L, AFileEndianness.LittleEndian, AFileOffsetUnit.Sectors)]  // no size: not aligned
-    public void Endianness_AndUnitDetection(bool bigEndian, bool sectors, long expectedTotal, AFileEndianness endian, AFileOffsetUnit unit)
+    public void EndiannessAndUnit_Detection(bool bigEndian, bool sectors, long expectedTotal, AFileEndianness endian, AFileOffsetUnit unit)
     {
         Assert.True(AFilePartitionTable.TryParse(Header(Offsets(sectors), bigEndian), out var table, out var error, expectedTotal), error);
 
@@ -76,7 +76,7 @@ public sealed class PartitionTests
     [InlineData("unaligned", "not aligned")]
     [InlineData("sentinel", "matches neither")]
     [InlineData("expected", "must be 2048-byte sector-aligned")]
-    public void Invalid_HeadersAreRefused(string fault, string errorFragment)
+    public void InvalidHeaders_AreRefused(string fault, string errorFragment)
     {
         var offsets = Offsets(sectors: false);
         long expected = RetailBytes;
@@ -97,7 +97,7 @@ public sealed class PartitionTests
     }
 
     [Fact]
-    public void Data_ArchiveMustExistAndMatchTheHeaderSize()
+    public void DataArchive_MustExistAndMatchTheHeaderSize()
     {
         var dir = Directory.CreateTempSubdirectory("mtests-b-");
         try

@@ -18,7 +18,7 @@ public sealed class TraceParityTests
     }
 
     [Fact]
-    public void Title_ScreenStatePassesParityWithAReadableSummary()
+    public void TitleScreenState_PassesParityWithAReadableSummary()
     {
         var result = Slus01115TraceParityVerifier.VerifyScene(Ram(0x0D, titlePhase: 5), Slus01115TraceSceneId.TitleScreen);
 
@@ -40,7 +40,7 @@ public sealed class TraceParityTests
     [InlineData(Slus01115TraceSceneId.Year3EvaluationAndCredits, 0x10u, 0u, 0x1000_0000u, 0, 1u, true)]  // script running
     [InlineData(Slus01115TraceSceneId.Year3EvaluationAndCredits, 0x04u, 0u, 0u, 0, 0u, true)]
     [InlineData((Slus01115TraceSceneId)9, 0x0Du, 0u, 0u, 5, 0u, false)]
-    public void Scene_ParityRules(Slus01115TraceSceneId scene, uint overlay, uint submode, uint flags0, int titlePhase, uint script, bool valid)
+    public void SceneParity_Rules(Slus01115TraceSceneId scene, uint overlay, uint submode, uint flags0, int titlePhase, uint script, bool valid)
     {
         var result = Slus01115TraceParityVerifier.VerifyScene(Ram(overlay, submode, flags0, (ushort)titlePhase, script), scene);
 

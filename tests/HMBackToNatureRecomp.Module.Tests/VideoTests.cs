@@ -22,7 +22,7 @@ public sealed class VideoTests
     }
 
     [Fact]
-    public void Module_WidescreenProviderAppliesTheHostsIndoorWidthClamp()
+    public void ModuleWidescreenProvider_AppliesTheHostsIndoorWidthClamp()
     {
         using var kit = new ModuleTestKit();
         var defaults = kit.Boot(kit.Host());
@@ -60,7 +60,7 @@ public sealed class VideoTests
     [InlineData(1000, 1000, true, 0, 125, 1000, 750)]
     [InlineData(0, -5, true, 0, 0, 1, 1)]
     [InlineData(1920, 1080, false, 0, 0, 1920, 1080)]
-    public void Framing_OfACompactRoomKeepsTheHudSafeRect(int w, int h, bool pinned, int x, int y, int hw, int hh)
+    public void FramingOfACompactRoom_KeepsTheHudSafeRect(int w, int h, bool pinned, int x, int y, int hw, int hh)
     {
         var guard = new IsometricVramGuard();
         guard.ViewportPolicy.IsHudPinned4By3 = pinned;
@@ -73,7 +73,7 @@ public sealed class VideoTests
     }
 
     [Fact]
-    public void Control_OptionsAreClampedParsedLooselyAndIgnoredWhenUnparseable()
+    public void ControlOptions_AreClampedParsedLooselyAndIgnoredWhenUnparseable()
     {
         var policy = new SmartIsometricViewportPolicy();
         policy.ApplyControlOptions(new Dictionary<string, string>
@@ -95,7 +95,7 @@ public sealed class VideoTests
     [InlineData("magic", false)]
     [InlineData("chain", false)]
     [InlineData("past-end", false)]
-    public void Sprite_Bank0EHeaderChecks(string shape, bool valid)
+    public void SpriteBank0EHeader_Checks(string shape, bool valid)
     {
         // Counts 3,1,1,1: sections at 0x24, 0x3C, 0x40, 0x4C and 0x50, which ends the pack.
         var pack = new byte[80];
@@ -130,7 +130,7 @@ public sealed class VideoTests
     [InlineData(0x0002_0000u, 0, 640, 0, 64, 64, true, false, false)]     // CLUT past the VRAM edge
     [InlineData(0x004E_0000u, 0, 600, 250, 16, 16, false, false, false)]  // 640x480i: one tall region
     [InlineData(0x0002_0000u, -1, 320, 0, 64, 64, false, false, false)]   // negative slot
-    public void Sprite_SlotVramRects(uint gpuStat, int slot, int x, int y, int w, int h, bool clutOutside, bool allowOverlap, bool ok)
+    public void SpriteSlot_VramRects(uint gpuStat, int slot, int x, int y, int w, int h, bool clutOutside, bool allowOverlap, bool ok)
     {
         var guard = new IsometricVramGuard();
         guard.UpdateFromGpuStat(gpuStat);
