@@ -115,7 +115,7 @@ namespace HMBackToNatureRecomp.Launcher
                        EngineTrackMatcher.IsTrackCompatible(track, actual) &&
                        CompareEcosystemSemVer(actual, min) >= 0;
             }
-            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException) { return false; }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException or InvalidOperationException) { return false; }
         }
 
         /// <summary>

@@ -90,6 +90,18 @@ public sealed class MigrationTests : IDisposable
         Assert.Contains("Containment Violation", Assert.Throws<InvalidOperationException>(() => SaveMigrationHelper.MigrateLegacySavesAndMemcardsIfNeeded(_root, "../elsewhere")).Message);
     }
 
+    [Fact]
+    public void SaveCopy_ThatCannotCreateItsFolder_IsAReportWarning()
+    {
+        Put("profile/saves/memcard_slot1.mcr", "card");
+        Put("profile/memcards", "a file where the folder goes");
+
+        var report = SaveMigrationHelper.MigrateLegacySavesAndMemcardsIfNeeded(_root, "profile");
+
+        Assert.Equal(0, report.CopiedMemcards);
+        Assert.StartsWith("[SAVE_MIGRATION_WARN]", Assert.Single(report.Warnings));
+    }
+
     [Theory]
     [InlineData(".\\data\\rom\\GAME.BIN;1", "data/rom/GAME.BIN")]
     [InlineData("././/x/", "x")]

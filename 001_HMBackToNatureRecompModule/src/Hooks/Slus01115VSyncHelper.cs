@@ -59,7 +59,7 @@ internal static class Slus01115VSyncHelper
             counter = nextCounter;
         }
 
-        if (!cpuEx.ShouldUnwind && !cpuEx.ExitRequested)
+        if (counter >= target && !cpuEx.ShouldUnwind && !cpuEx.ExitRequested)
             cpuEx.Pc = cpuEx.R[31];
         return true;
     }

@@ -193,18 +193,18 @@ public static class SaveMigrationHelper
             return false;
         }
 
-        var destDir = Path.GetDirectoryName(destPath);
-        if (!string.IsNullOrEmpty(destDir))
-        {
-            Directory.CreateDirectory(destDir);
-        }
-
         // The GUID makes each temp name unique, so overwrite: true can only replace a leftover
         // with this exact name. The copy lands under the temp name first, so the destination never
         // appears half-written.
         var tempPath = $"{destPath}.{Guid.NewGuid():N}.tmp";
         try
         {
+            var destDir = Path.GetDirectoryName(destPath);
+            if (!string.IsNullOrEmpty(destDir))
+            {
+                Directory.CreateDirectory(destDir);
+            }
+
             File.Copy(sourcePath, tempPath, overwrite: true);
             // Another process may have created the destination during the copy. Checking again
             // leaves that file untouched.

@@ -179,17 +179,17 @@ internal static class SaveMigrationHelper
             return false;
         }
 
-        string destDir = Path.GetDirectoryName(destPath);
-        if (!string.IsNullOrEmpty(destDir))
-        {
-            Directory.CreateDirectory(destDir);
-        }
-
         // The random suffix keeps concurrent runs from sharing a temp file. The copy goes to the
         // temp path first, so the destination never appears half-written.
         string tempPath = $"{destPath}.{Guid.NewGuid():N}.tmp";
         try
         {
+            string destDir = Path.GetDirectoryName(destPath);
+            if (!string.IsNullOrEmpty(destDir))
+            {
+                Directory.CreateDirectory(destDir);
+            }
+
             File.Copy(sourcePath, tempPath, true);
             // This re-checks after the copy because another process may have created the
             // destination meanwhile. In that case the finally block discards the temp file.

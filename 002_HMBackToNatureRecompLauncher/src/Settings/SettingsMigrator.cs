@@ -1229,7 +1229,7 @@ internal static class SettingsMigrator
     private static bool IsExactBackendId(JsonElement el)
     {
         if (el.ValueKind != JsonValueKind.String) return false;
-        return el.ValueEquals("openGl"u8) || el.ValueEquals("vulkan"u8)
+        return el.ValueEquals("opengl"u8) || el.ValueEquals("vulkan"u8)
                || el.ValueEquals("parallelCpu"u8) || el.ValueEquals("software"u8)
                || IsExactElementString(el, NormalizeBackendId);
     }

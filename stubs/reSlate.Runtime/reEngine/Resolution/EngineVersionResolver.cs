@@ -97,7 +97,7 @@ public sealed class EngineVersionResolver
             return doc.RootElement.TryGetProperty("version", out var v) &&
                    SemVer.TryParse(v.GetString(), out var version) && accepts(version);
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException or InvalidOperationException)
         {
             return false;
         }
