@@ -28,7 +28,7 @@ public sealed class Slus01115SubTickHook : ISubTickFrameHook, IGameFramePatch, I
 
     private readonly IReStationHostEx? _host;
     private readonly Func<long> _timestampProvider;
-    private readonly Func<(ushort AndMask, ushort OrMask)>? _pendingPadOverrideProvider;
+    private readonly Func<(ushort OrMask, ushort ClearMask)>? _pendingPadOverrideProvider;
     private readonly bool _jitBringupFailFast;
     private readonly Slus01115CutsceneSkipHook _cutsceneSkipHook;
     private readonly Slus01115SubTickRamGuard _ramGuard = new();
@@ -41,7 +41,7 @@ public sealed class Slus01115SubTickHook : ISubTickFrameHook, IGameFramePatch, I
         uint subTickEntryPc = HmGpuSwapBuffersAndDrawOtPc,
         Func<long>? timestampProvider = null,
         long? tickFrequency = null,
-        Func<(ushort AndMask, ushort OrMask)>? pendingPadOverrideProvider = null,
+        Func<(ushort OrMask, ushort ClearMask)>? pendingPadOverrideProvider = null,
         bool? jitBringupFailFast = null,
         bool enableLiveSubTickExecution = false,
         Slus01115CutsceneSkipHook? cutsceneSkipHook = null)
@@ -345,17 +345,17 @@ public sealed class Slus01115SubTickHook : ISubTickFrameHook, IGameFramePatch, I
             return;
         }
 
-        var (andMask, orMask) = _pendingPadOverrideProvider();
+        var (orMask, clearMask) = _pendingPadOverrideProvider();
         // Both masks zero means no override is pending, so the controller is left untouched.
-        if (andMask == 0 && orMask == 0)
+        if (orMask == 0 && clearMask == 0)
         {
             return;
         }
 
         var before = psx.GetControllerButtons(0);
-        // Bits set in orMask are cleared and bits set in andMask are set. Example: 0xFFFF with
-        // orMask 0x0010 gives 0xFFEF.
-        var after = (ushort)((before & ~orMask) | andMask);
+        // Bits set in clearMask are cleared and bits set in orMask are set. Example: 0xFFFF with
+        // clearMask 0x0010 gives 0xFFEF.
+        var after = (ushort)((before & ~clearMask) | orMask);
         if (after == before)
         {
             return;
