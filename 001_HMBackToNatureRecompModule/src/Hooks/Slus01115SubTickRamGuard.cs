@@ -14,8 +14,8 @@ internal sealed class Slus01115SubTickRamGuard : IDisposable
 {
     public const uint CameraIsoStateAddr = 0x8006_1DE8;
 
-    private readonly int[] _prevCamera = new int[7];
-    private readonly int[] _currCamera = new int[7];
+    private readonly int[] _prevCamera = new int[CameraInterpInt32Count];
+    private readonly int[] _currCamera = new int[CameraInterpInt32Count];
     private readonly Slus01115EntityInterpBuffer _entities = new();
     private readonly uint[] _savedGpr = new uint[32];
     /// <summary>
