@@ -168,8 +168,8 @@ internal sealed class Slus01115SubTickRamGuard : IDisposable
         {
             var ram = cpu.Ram;
             // This is CameraIsoStateAddr with the high bits removed by PsxRamMask.
-            const int sceneExtScroll = unchecked((int)0x00061DE8);
-            if (sceneExtScroll + (CameraInterpInt32Count * 4) <= ram.Length
+            const int cameraIsoStateOffset = unchecked((int)0x00061DE8);
+            if (cameraIsoStateOffset + (CameraInterpInt32Count * 4) <= ram.Length
                 && !IsCameraSameOrJump(_prevCamera, _currCamera))
             {
                 for (var i = 0; i < CameraInterpInt32Count; i++)
@@ -178,11 +178,11 @@ internal sealed class Slus01115SubTickRamGuard : IDisposable
                     // 3, giving 103.
                     var value = _prevCamera[i]
                                 + (int)Math.Round((_currCamera[i] - _prevCamera[i]) * alpha, MidpointRounding.AwayFromZero);
-                    BinaryPrimitives.WriteInt32LittleEndian(ram.Slice(sceneExtScroll + (i * 4), 4), value);
+                    BinaryPrimitives.WriteInt32LittleEndian(ram.Slice(cameraIsoStateOffset + (i * 4), 4), value);
                 }
 
                 // Marking these pages dirty lets RestoreBaseline undo the interpolated camera.
-                MarkDirtyRange((uint)sceneExtScroll, (uint)(CameraInterpInt32Count * 4));
+                MarkDirtyRange((uint)cameraIsoStateOffset, (uint)(CameraInterpInt32Count * 4));
             }
 
             _entities.ApplyInterpolatedEntities(ram, alpha, _dirtyPageMask, ref _hasDirtyPages);
@@ -339,13 +339,13 @@ internal sealed class Slus01115SubTickRamGuard : IDisposable
 
     private static void ReadCameraIsoState(Span<byte> ram, int[] dest)
     {
-        const int sceneExtScroll = unchecked((int)0x00061DE8);
+        const int cameraIsoStateOffset = unchecked((int)0x00061DE8);
         // When RAM is too small, dest keeps its previous contents.
-        if (sceneExtScroll + (CameraInterpInt32Count * 4) > ram.Length)
+        if (cameraIsoStateOffset + (CameraInterpInt32Count * 4) > ram.Length)
             return;
 
         for (var i = 0; i < CameraInterpInt32Count; i++)
-            dest[i] = BinaryPrimitives.ReadInt32LittleEndian(ram.Slice(sceneExtScroll + (i * 4), 4));
+            dest[i] = BinaryPrimitives.ReadInt32LittleEndian(ram.Slice(cameraIsoStateOffset + (i * 4), 4));
     }
 
     private static bool IsCameraJump(int[] prev, int[] curr)
