@@ -42,7 +42,7 @@ public sealed class Slus01115CutsceneSkipHook : ISkipCutsceneHook
     {
         ArgumentNullException.ThrowIfNull(cpu);
 
-        var overlayId = unchecked((uint)cpu.Read32(0x8005E39C));
+        var overlayId = cpu.Read32(0x8005E39C);
 
         // Memory-card (0x07/0x08) and diary (0x10) overlays are never skippable.
         if (overlayId == 0x07 || overlayId == 0x08 || overlayId == 0x10)
@@ -111,7 +111,7 @@ public sealed class Slus01115CutsceneSkipHook : ISkipCutsceneHook
             return false;
         }
 
-        var overlayId = unchecked((uint)cpu.Read32(0x8005E39C));
+        var overlayId = cpu.Read32(0x8005E39C);
         if (overlayId == Slus01115NativeActionHook.TitleOverlayId)
         {
             // Only move early phases forward to the Press-Start phase.

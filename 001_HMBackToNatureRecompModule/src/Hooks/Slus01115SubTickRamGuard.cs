@@ -168,7 +168,7 @@ internal sealed class Slus01115SubTickRamGuard : IDisposable
         {
             var ram = cpu.Ram;
             // This is CameraIsoStateAddr with the high bits removed by PsxRamMask.
-            const int cameraIsoStateOffset = unchecked((int)0x00061DE8);
+            const int cameraIsoStateOffset = 0x00061DE8;
             if (cameraIsoStateOffset + (CameraInterpInt32Count * 4) <= ram.Length
                 && !IsCameraSameOrJump(_prevCamera, _currCamera))
             {
@@ -182,7 +182,7 @@ internal sealed class Slus01115SubTickRamGuard : IDisposable
                 }
 
                 // Marking these pages dirty lets RestoreBaseline undo the interpolated camera.
-                MarkDirtyRange((uint)cameraIsoStateOffset, (uint)(CameraInterpInt32Count * 4));
+                MarkDirtyRange(cameraIsoStateOffset, CameraInterpInt32Count * 4);
             }
 
             _entities.ApplyInterpolatedEntities(ram, alpha, _dirtyPageMask, ref _hasDirtyPages);
@@ -339,7 +339,7 @@ internal sealed class Slus01115SubTickRamGuard : IDisposable
 
     private static void ReadCameraIsoState(Span<byte> ram, int[] dest)
     {
-        const int cameraIsoStateOffset = unchecked((int)0x00061DE8);
+        const int cameraIsoStateOffset = 0x00061DE8;
         // When RAM is too small, dest keeps its previous contents.
         if (cameraIsoStateOffset + (CameraInterpInt32Count * 4) > ram.Length)
             return;
