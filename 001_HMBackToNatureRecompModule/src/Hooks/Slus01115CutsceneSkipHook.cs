@@ -1,3 +1,4 @@
+using HMBackToNatureRecomp.Module.Contracts;
 using HMBackToNatureRecomp.Module.Input;
 using reStation.Contracts;
 using reStation.Core.Cpu;
@@ -42,7 +43,7 @@ public sealed class Slus01115CutsceneSkipHook : ISkipCutsceneHook
     {
         ArgumentNullException.ThrowIfNull(cpu);
 
-        var overlayId = cpu.Read32(0x8005E39C);
+        var overlayId = cpu.Read32(Slus01115ModuleConstants.ActiveOverlayIdAddr);
 
         // Memory-card (0x07/0x08) and diary (0x10) overlays are never skippable.
         if (overlayId == 0x07 || overlayId == 0x08 || overlayId == 0x10)
@@ -53,7 +54,7 @@ public sealed class Slus01115CutsceneSkipHook : ISkipCutsceneHook
 
         if (overlayId == Slus01115NativeActionHook.TitleOverlayId)
         {
-            var titlePhase = cpu.Read16(0x800C4A24);
+            var titlePhase = cpu.Read16(Slus01115ModuleConstants.TitlePhaseAddr);
             if (titlePhase == Slus01115NativeActionHook.TitlePhaseMenuSelect)
             {
                 // 7 = the interactive title menu, never a skippable cutscene.
@@ -75,7 +76,7 @@ public sealed class Slus01115CutsceneSkipHook : ISkipCutsceneHook
             return false;
         }
 
-        if (overlayId == 0x01 || overlayId is 0x04 or 0x05)
+        if (overlayId == Slus01115NativeActionHook.SplashOverlayId || overlayId is 0x04 or 0x05)
         {
             reason = $"skippable-intro-overlay-0x{overlayId:X2}";
             return true;
@@ -84,8 +85,8 @@ public sealed class Slus01115CutsceneSkipHook : ISkipCutsceneHook
         if (overlayId is 0x02 or 0x06 or 0x0e or 0x0f or 0x13 or 0x14)
         {
             // Either event-script word non-zero means a script is running.
-            var type = cpu.Read32(0x800A037C);
-            var source = cpu.Read32(0x800A0490);
+            var type = cpu.Read32(Slus01115ModuleConstants.EventScriptCtxAddr + EventSceneFlagsOffset);
+            var source = cpu.Read32(Slus01115ModuleConstants.EventScriptCtxAddr + EventScriptStateOffset);
             if (type != 0 || source != 0)
             {
                 reason = "skippable-event-script";
@@ -111,25 +112,25 @@ public sealed class Slus01115CutsceneSkipHook : ISkipCutsceneHook
             return false;
         }
 
-        var overlayId = cpu.Read32(0x8005E39C);
+        var overlayId = cpu.Read32(Slus01115ModuleConstants.ActiveOverlayIdAddr);
         if (overlayId == Slus01115NativeActionHook.TitleOverlayId)
         {
             // Only move early phases forward to the Press-Start phase.
-            if (cpu.Read16(0x800C4A24) < 6)
+            if (cpu.Read16(Slus01115ModuleConstants.TitlePhaseAddr) < Slus01115NativeActionHook.TitlePhasePressStart)
             {
-                cpu.Write16(0x800C4A24, 6);
+                cpu.Write16(Slus01115ModuleConstants.TitlePhaseAddr, Slus01115NativeActionHook.TitlePhasePressStart);
             }
             InjectStartPulse(cpu);
         }
-        else if (overlayId is 0x01 or 0x04 or 0x05)
+        else if (overlayId is Slus01115NativeActionHook.SplashOverlayId or 0x04 or 0x05)
         {
             InjectStartPulse(cpu);
         }
         else
         {
             // Clear both event-script words to end the running script.
-            cpu.Write32(0x800A037C, 0x00000000);
-            cpu.Write32(0x800A0490, 0x00000000);
+            cpu.Write32(Slus01115ModuleConstants.EventScriptCtxAddr + EventSceneFlagsOffset, 0x00000000);
+            cpu.Write32(Slus01115ModuleConstants.EventScriptCtxAddr + EventScriptStateOffset, 0x00000000);
         }
 
         SkippedCount++;
