@@ -75,11 +75,11 @@ internal static class Slus01115CadenceHelper
     {
         // Prefer the byte addressed by the gp register when it points into main RAM;
         // fall back to the static stride byte.
-        var cached = cpu.R[28];
+        var gpAddress = cpu.R[28];
         // The range covers the 2 MB window at 0x80000000.
-        if (cached >= 0x80000000u && cached < 0x80200000u)
+        if (gpAddress >= 0x80000000u && gpAddress < 0x80200000u)
         {
-            return cpu.Read8(cached);
+            return cpu.Read8(gpAddress);
         }
         return cpu.Read8(0x8005E274);
     }

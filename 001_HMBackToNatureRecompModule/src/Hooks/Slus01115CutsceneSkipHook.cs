@@ -85,9 +85,9 @@ public sealed class Slus01115CutsceneSkipHook : ISkipCutsceneHook
         if (overlayId is 0x02 or 0x06 or 0x0e or 0x0f or 0x13 or 0x14)
         {
             // Either event-script word non-zero means a script is running.
-            var type = cpu.Read32(Slus01115ModuleConstants.EventScriptCtxAddr + EventSceneFlagsOffset);
-            var source = cpu.Read32(Slus01115ModuleConstants.EventScriptCtxAddr + EventScriptStateOffset);
-            if (type != 0 || source != 0)
+            var sceneFlags = cpu.Read32(Slus01115ModuleConstants.EventScriptCtxAddr + EventSceneFlagsOffset);
+            var scriptState = cpu.Read32(Slus01115ModuleConstants.EventScriptCtxAddr + EventScriptStateOffset);
+            if (sceneFlags != 0 || scriptState != 0)
             {
                 reason = "skippable-event-script";
                 return true;

@@ -169,8 +169,8 @@ internal sealed class Slus01115EntityInterpBuffer
             // For example, p=100, c=103 and alpha=0.5 give 1.5, which rounds away from zero to 2,
             // so 102 is written. Callers reach this only after the teleport test, which keeps each
             // axis difference within 65536.
-            var blendLong = p + (int)Math.Round((c - p) * alpha, MidpointRounding.AwayFromZero);
-            BinaryPrimitives.WriteInt32LittleEndian(ram.Slice(offset + (axis * 4), 4), blendLong);
+            var blended = p + (int)Math.Round((c - p) * alpha, MidpointRounding.AwayFromZero);
+            BinaryPrimitives.WriteInt32LittleEndian(ram.Slice(offset + (axis * 4), 4), blended);
         }
 
         // 12-byte vec3 may straddle 4 KiB pages (e.g. offset chosen so one axis is in page N and the next two axes at page N+1).
