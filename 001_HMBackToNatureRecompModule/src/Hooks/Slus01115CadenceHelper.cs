@@ -1,3 +1,4 @@
+using HMBackToNatureRecomp.Module.Contracts;
 using HMBackToNatureRecomp.Module.Overlays;
 using HMBackToNatureRecomp.Module.Video;
 using reStation.Contracts;
@@ -81,7 +82,7 @@ internal static class Slus01115CadenceHelper
         {
             return cpu.Read8(gpAddress);
         }
-        return cpu.Read8(0x8005E274);
+        return cpu.Read8(Slus01115ModuleConstants.VSyncStrideAddr);
     }
 
     internal static bool IsHostEligible(IReStationHostEx? host, out string reason)
@@ -109,14 +110,14 @@ internal static class Slus01115CadenceHelper
         out string reason)
     {
         // Active fade.
-        if (cpu.Read32(0x8005E3C4) != 0)
+        if (cpu.Read32(Slus01115SubTickHook.FadeStateAddr) != 0)
         {
             reason = "fade-transition";
             return true;
         }
 
         // Only the gameplay overlay classes are eligible.
-        var overlayClass = cpu.Read32(0x8005E39C);
+        var overlayClass = cpu.Read32(Slus01115ModuleConstants.ActiveOverlayIdAddr);
         // This list matches the overlays CanSkipCutscene treats as event-script capable.
         var gameplayClass = overlayClass is 0x02 or 0x06 or 0x0E or 0x0F or 0x13 or 0x14;
         if (!gameplayClass)
@@ -126,7 +127,7 @@ internal static class Slus01115CadenceHelper
         }
 
         // Map change / field transition flag.
-        if (cpu.Read32(0x80070CC0) == 1)
+        if (cpu.Read32(Slus01115ModuleConstants.SubmodeStateAddr) == 1)
         {
             reason = "area-loading";
             return true;
@@ -142,11 +143,11 @@ internal static class Slus01115CadenceHelper
         }
 
         // Field control, run flags, dialogue and event-script state.
-        if (cpu.Read8(0x8006C904) != 0
-            || (cpu.Read32(0x8006C844) & 0x18000000u) != 0
-            || cpu.Read16(0x80128420) != 0
-            || cpu.Read32(0x801273DC) != 0
-            || cpu.Read32(0x80126FE0) != 0)
+        if (cpu.Read8(Slus01115ModuleConstants.DialogueActiveAddr) != 0
+            || (cpu.Read32(Slus01115ModuleConstants.CoreEngineFlags0Addr) & Slus01115ModuleConstants.CoreEngineUiModalMask) != 0
+            || cpu.Read16(Slus01115ModuleConstants.Part11MapUiModalAddr) != 0
+            || cpu.Read32(Slus01115ModuleConstants.Part11UiMenuModeAddr) != 0
+            || cpu.Read32(Slus01115ModuleConstants.Part11UiStateAddr) != 0)
         {
             reason = "modal-or-dialogue";
             return true;
