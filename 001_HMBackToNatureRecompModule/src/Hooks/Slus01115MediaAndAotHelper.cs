@@ -1,10 +1,8 @@
-using System.Collections;
 using System.Reflection;
 using System.Runtime.Loader;
 using System.Security.Cryptography;
 using System.Text.Json;
 using Foundation.Core;
-using Foundation.Retro;
 using HMBackToNatureRecomp.Module.Adapters;
 using HMBackToNatureRecomp.Module.Contracts;
 using reStation.Contracts;

@@ -1,7 +1,3 @@
-using System.Runtime.Loader;
-using System.Text.Json;
-using Foundation.Retro;
-
 namespace HMBackToNatureRecomp.Module.Hooks;
 
 /// <summary>
