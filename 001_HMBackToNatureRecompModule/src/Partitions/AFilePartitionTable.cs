@@ -21,12 +21,12 @@ public sealed class AFilePartitionTable
     /// <summary>
     /// 33 offsets of 4 bytes each: 33 × 4 = 132.
     /// </summary>
-    private const int HeaderSizeBytes = 132;
-    private const int RawOffsetCount = 33;
+    private const int HeaderSizeBytes = Slus01115ModuleConstants.AFileHeaderSizeBytes;
+    private const int RawOffsetCount = Slus01115ModuleConstants.AFileOffsetCount;
     /// <summary>
     /// 65398 sectors of 2048 bytes.
     /// </summary>
-    private const long DefaultTotalDataBytes = 133935104;
+    private const long DefaultTotalDataBytes = Slus01115ModuleConstants.AFileTotalSizeBytes;
 
     private readonly AFilePartitionEntry[] _entries;
 
