@@ -20,9 +20,9 @@ public sealed class DualSlotOverlayTracker
     /// must match exactly.
     /// </summary>
     public const string RstxChunkTag = "OVLY";
-    public const uint ChunkMagic = 0x564F_4D48;
-    public const ushort ChunkFormatVersion = 1;
-    public const int ChunkSizeBytes = 24;
+    public const uint ChunkMagic = DualSlotOverlayChunkCodec.ChunkMagic;
+    public const ushort ChunkFormatVersion = DualSlotOverlayChunkCodec.ChunkFormatVersion;
+    public const int ChunkSizeBytes = DualSlotOverlayChunkCodec.ChunkSizeBytes;
 
     /// <summary>
     /// Folds the 0x80000000 mirror onto 2 MiB physical RAM. For example, guest 0x8005_E39C becomes
@@ -69,7 +69,7 @@ public sealed class DualSlotOverlayTracker
     /// Same test as the local in VerifyActiveSlotsInRam; change both together.
     /// </summary>
     public bool IsPart11CoResidentWithSlotB =>
-        ActiveSlotASpec?.ExeId == 3 && ActiveSlotBSpec is not null;
+        ActiveSlotASpec?.ExeId == Slus01115ModuleConstants.CorePart11ExeId && ActiveSlotBSpec is not null;
 
     public void Reset()
     {
@@ -147,7 +147,7 @@ public sealed class DualSlotOverlayTracker
     {
         // Only the low byte of the 4-byte little-endian word is kept. If RAM is too short, the
         // previous value is returned unchanged.
-        int physical = ToPhysicalRamOffset(0x8005_E39Cu);
+        int physical = ToPhysicalRamOffset(Slus01115ModuleConstants.ActiveOverlayIdAddr);
         if (physical + sizeof(int) <= ram.Length)
         {
             ActiveGameOverlayId = (byte)BinaryPrimitives.ReadInt32LittleEndian(ram.Slice(physical, sizeof(int)));
@@ -264,7 +264,7 @@ public sealed class DualSlotOverlayTracker
             return false;
         }
 
-        Span<byte> hash = stackalloc byte[32];
+        Span<byte> hash = stackalloc byte[SHA256.HashSizeInBytes];
         SHA256.HashData(ram.Slice(offset, spec.TextSizeBytes), hash);
         // Output is lowercase, but the comparisons ignore case, so expected hashes may be stored
         // in either case.
@@ -309,7 +309,7 @@ public sealed class DualSlotOverlayTracker
         bool? slotAValid = VerifySlotText(ram, ActiveSlotASpec, out string? actualSha);
         bool? slotBValid = VerifySlotText(ram, ActiveSlotBSpec, out string? actualShb);
         bool part11CoResident =
-            ActiveSlotASpec?.ExeId == 3 && ActiveSlotBSpec is not null;
+            ActiveSlotASpec?.ExeId == Slus01115ModuleConstants.CorePart11ExeId && ActiveSlotBSpec is not null;
 
         // A slot A mismatch is reported first, and a slot B mismatch is only described when slot A
         // is fine. Both actual hashes are returned either way.
