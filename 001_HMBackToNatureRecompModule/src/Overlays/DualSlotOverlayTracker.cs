@@ -306,8 +306,8 @@ public sealed class DualSlotOverlayTracker
     public DualSlotVerificationResult VerifyActiveSlotsInRam(ReadOnlySpan<byte> ram)
     {
         // Null means the slot is empty; an empty slot never fails verification.
-        bool? slotAValid = VerifySlotText(ram, ActiveSlotASpec, out string? actualSha);
-        bool? slotBValid = VerifySlotText(ram, ActiveSlotBSpec, out string? actualShb);
+        bool? slotAValid = VerifySlotText(ram, ActiveSlotASpec, out string? slotAActualSha);
+        bool? slotBValid = VerifySlotText(ram, ActiveSlotBSpec, out string? slotBActualSha);
         bool part11CoResident =
             ActiveSlotASpec?.ExeId == Slus01115ModuleConstants.CorePart11ExeId && ActiveSlotBSpec is not null;
 
@@ -320,10 +320,10 @@ public sealed class DualSlotOverlayTracker
                 SlotAValid: slotAValid,
                 SlotBValid: slotBValid,
                 IsPart11CoResident: part11CoResident,
-                SlotAActualTextSha256: actualSha,
-                SlotBActualTextSha256: actualShb,
+                SlotAActualTextSha256: slotAActualSha,
+                SlotBActualTextSha256: slotBActualSha,
                 DiagnosticMessage:
-                    $"Slot A overlay '{ActiveSlotASpec!.PartName}' .text SHA-256 mismatch (expected {ActiveSlotASpec.TextSha256Hex}, got {actualSha ?? "<out-of-range>"}).");
+                    $"Slot A overlay '{ActiveSlotASpec!.PartName}' .text SHA-256 mismatch (expected {ActiveSlotASpec.TextSha256Hex}, got {slotAActualSha ?? "<out-of-range>"}).");
         }
 
         if (slotBValid == false)
@@ -333,10 +333,10 @@ public sealed class DualSlotOverlayTracker
                 SlotAValid: slotAValid,
                 SlotBValid: slotBValid,
                 IsPart11CoResident: part11CoResident,
-                SlotAActualTextSha256: actualSha,
-                SlotBActualTextSha256: actualShb,
+                SlotAActualTextSha256: slotAActualSha,
+                SlotBActualTextSha256: slotBActualSha,
                 DiagnosticMessage:
-                    $"Slot B overlay '{ActiveSlotBSpec!.PartName}' .text SHA-256 mismatch (expected {ActiveSlotBSpec.TextSha256Hex}, got {actualShb ?? "<out-of-range>"}).");
+                    $"Slot B overlay '{ActiveSlotBSpec!.PartName}' .text SHA-256 mismatch (expected {ActiveSlotBSpec.TextSha256Hex}, got {slotBActualSha ?? "<out-of-range>"}).");
         }
 
         // Dirty flags are cleared only when every occupied slot matches its expected hash.
@@ -347,8 +347,8 @@ public sealed class DualSlotOverlayTracker
             SlotAValid: slotAValid,
             SlotBValid: slotBValid,
             IsPart11CoResident: part11CoResident,
-            SlotAActualTextSha256: actualSha,
-            SlotBActualTextSha256: actualShb,
+            SlotAActualTextSha256: slotAActualSha,
+            SlotBActualTextSha256: slotBActualSha,
             DiagnosticMessage: string.Empty);
     }
 
