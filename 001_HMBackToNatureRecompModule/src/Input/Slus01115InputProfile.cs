@@ -1,3 +1,4 @@
+using HMBackToNatureRecomp.Module.Contracts;
 using reStation.Contracts;
 using System;
 using System.Collections.Generic;
@@ -21,8 +22,8 @@ public sealed class Slus01115InputProfile : IModuleInputProfileProvider
         // A null cpu throws here, before any memory read.
         ArgumentNullException.ThrowIfNull(cpu);
 
-        uint overlayContext = cpu.Read32(0x8005E39Cu);
-        uint shellFlags = cpu.Read32(0x80070CC0u);
+        uint overlayContext = cpu.Read32(Slus01115ModuleConstants.ActiveOverlayIdAddr);
+        uint shellFlags = cpu.Read32(Slus01115ModuleConstants.SubmodeStateAddr);
         // Only the six overlay ids declared below count as gameplay.
         bool allowedOverlay = overlayContext
             is OverlayMainGameplay
@@ -40,13 +41,13 @@ public sealed class Slus01115InputProfile : IModuleInputProfileProvider
 
         // Any nonzero value at these addresses blocks gameplay even when the overlay and shell
         // state pass. The mask tests only bits 27 and 28 of the word at 0x8006C844.
-        if (cpu.Read8(0x8006C904u) != 0
-            || (cpu.Read32(0x8006C844u) & 0x1800_0000u) != 0
-            || cpu.Read32(0x8012D52Cu) != 0
-            || cpu.Read32(0x8012D79Cu) != 0
-            || cpu.Read32(0x80126FE0u) != 0
-            || cpu.Read16(0x80128420u) != 0
-            || cpu.Read32(0x801273DCu) != 0)
+        if (cpu.Read8(Slus01115ModuleConstants.DialogueActiveAddr) != 0
+            || (cpu.Read32(Slus01115ModuleConstants.CoreEngineFlags0Addr) & Slus01115ModuleConstants.CoreEngineUiModalMask) != 0
+            || cpu.Read32(Slus01115ModuleConstants.HudInventoryStateAddr) != 0
+            || cpu.Read32(Slus01115ModuleConstants.ShopMenuStateAddr) != 0
+            || cpu.Read32(Slus01115ModuleConstants.Part11UiStateAddr) != 0
+            || cpu.Read16(Slus01115ModuleConstants.Part11MapUiModalAddr) != 0
+            || cpu.Read32(Slus01115ModuleConstants.Part11UiMenuModeAddr) != 0)
         {
             return false;
         }

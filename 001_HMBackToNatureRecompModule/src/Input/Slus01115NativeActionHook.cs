@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.Reflection;
+using HMBackToNatureRecomp.Module.Contracts;
 using reStation.Contracts;
 using reStation.Core.Cpu;
 
@@ -28,7 +29,7 @@ public sealed class Slus01115NativeActionHook : INativeGameActionHook
 
     public const uint SplashOverlayId = 0x01;
     public const uint TitleOverlayId = 0x0D;
-    private const uint TitlePhaseAddr = 0x800C4A24;
+    private const uint TitlePhaseAddr = Slus01115ModuleConstants.TitlePhaseAddr;
     public const ushort TitlePhaseLogoIntro = 2;
     public const ushort TitlePhasePressStart = 6;
     public const ushort TitlePhaseMenuSelect = 7;
@@ -286,7 +287,7 @@ public sealed class Slus01115NativeActionHook : INativeGameActionHook
     /// </summary>
     private void ApplyTitleBridge(IReStationCpuEx cpu, ReadOnlySpan<string> activeActions, ReadOnlySpan<string> pressedActions, ref ushort orMask, ref ushort clearMask)
     {
-        var overlayId = unchecked((uint)cpu.Read32(0x8005E39C));
+        var overlayId = cpu.Read32(Slus01115ModuleConstants.ActiveOverlayIdAddr);
         var titlePhase = cpu.Read16(TitlePhaseAddr);
         // Pause counts as a confirm for the latches only. It never injects START or CROSS here.
         var confirm = ContainsAny(activeActions, "menuConfirm", "primaryAttack")
