@@ -38,7 +38,7 @@ public sealed class Slus01115NativeActionHook : INativeGameActionHook
     private const float QuickModeRunMagSq = 0.72f;
     private const float DpadWalkModeRunMagSq = 0.45f;
 
-    private static readonly Func<PsxCpu, int, (byte Left, byte Right, byte RX, byte RY)>? s_getControllerAxes = CreateAxesAccessor();
+    private static readonly Func<PsxCpu, int, (byte LeftX, byte LeftY, byte RightX, byte RightY)>? s_getControllerAxes = CreateAxesAccessor();
 
     private ushort _pendingOrMask;
     private ushort _pendingClearMask;
@@ -51,11 +51,11 @@ public sealed class Slus01115NativeActionHook : INativeGameActionHook
     /// </summary>
     public (ushort OrMask, ushort ClearMask) ConsumePendingPadOverride()
     {
-        var m = _pendingOrMask;
-        var c = _pendingClearMask;
+        var orMask = _pendingOrMask;
+        var clearMask = _pendingClearMask;
         _pendingOrMask = 0;
         _pendingClearMask = 0;
-        return (m, c);
+        return (orMask, clearMask);
     }
 
     public void Reset()
@@ -181,17 +181,17 @@ public sealed class Slus01115NativeActionHook : INativeGameActionHook
                 // movement.
                 var forcedButtons = (ushort)((psx.GetControllerButtons(0) & ~localClear) | localOr);
                 // Keep the current analog axes when the core exposes them; otherwise centre them.
-                byte axisL, axisR, axisRx, axisRy;
+                byte axisLeftX, axisLeftY, axisRightX, axisRightY;
                 if (s_getControllerAxes is null)
                 {
-                    axisL = 0x80;
-                    axisR = 0x80;
-                    axisRx = 0x80;
-                    axisRy = 0x80;
+                    axisLeftX = 0x80;
+                    axisLeftY = 0x80;
+                    axisRightX = 0x80;
+                    axisRightY = 0x80;
                 }
                 else
                 {
-                    (axisL, axisR, axisRx, axisRy) = s_getControllerAxes(psx, 0);
+                    (axisLeftX, axisLeftY, axisRightX, axisRightY) = s_getControllerAxes(psx, 0);
                 }
                 // A connected controller overwrites only the first two axis bytes, with left stick
                 // X and Y. The last two keep the values read above.
@@ -223,11 +223,11 @@ public sealed class Slus01115NativeActionHook : INativeGameActionHook
                         }
                     }
 
-                    axisL = ToPs1AnalogAxisByte(stickX);
-                    axisR = ToPs1AnalogAxisByte(stickY);
+                    axisLeftX = ToPs1AnalogAxisByte(stickX);
+                    axisLeftY = ToPs1AnalogAxisByte(stickY);
                 }
 
-                psx.SetControllerState(0, forcedButtons, axisL, axisR, axisRx, axisRy);
+                psx.SetControllerState(0, forcedButtons, axisLeftX, axisLeftY, axisRightX, axisRightY);
             }
         }
     }
@@ -380,24 +380,24 @@ public sealed class Slus01115NativeActionHook : INativeGameActionHook
         var sprintHeld = false;
         var secondaryActive = false;
         // Keyboard move nibble: bit0 up, bit1 down, bit2 left, bit3 right.
-        byte cropKbmMove = 0;
-        ushort cropGamepadButtons = 0;
+        byte actionKbmMove = 0;
+        ushort actionButtons = 0;
         for (var i = 0; i < activeActions.Length; i++)
         {
             switch (activeActions[i])
             {
                 case "sprint": sprintHeld = true; break;
                 case "secondaryAction": secondaryActive = true; break;
-                case "moveUp": cropKbmMove |= 0x01; break;
-                case "moveDown": cropKbmMove |= 0x02; break;
-                case "moveLeft": cropKbmMove |= 0x04; break;
-                case "moveRight": cropKbmMove |= 0x08; break;
+                case "moveUp": actionKbmMove |= 0x01; break;
+                case "moveDown": actionKbmMove |= 0x02; break;
+                case "moveLeft": actionKbmMove |= 0x04; break;
+                case "moveRight": actionKbmMove |= 0x08; break;
                 // These four actions map to the same buttons as the d-pad quick actions (up L2,
                 // down L1, left SELECT, right START).
-                case "callMount": cropGamepadButtons |= PadL2; break;
-                case "callCompanion": cropGamepadButtons |= PadL1; break;
-                case "journal": cropGamepadButtons |= PadStart; break;
-                case "map": cropGamepadButtons |= PadSelect; break;
+                case "callMount": actionButtons |= PadL2; break;
+                case "callCompanion": actionButtons |= PadL1; break;
+                case "journal": actionButtons |= PadStart; break;
+                case "map": actionButtons |= PadSelect; break;
             }
         }
 
@@ -416,27 +416,27 @@ public sealed class Slus01115NativeActionHook : INativeGameActionHook
         {
             if (Contains(pressedActions, "cyclePrev"))
             {
-                orMask |= (ushort)(PadR2 | PadLeft | cropGamepadButtons);
+                orMask |= (ushort)(PadR2 | PadLeft | actionButtons);
                 ApplyControllerQuickActions(dpadMode, in context, ref orMask);
                 return;
             }
 
             if (Contains(pressedActions, "cycleNext"))
             {
-                orMask |= (ushort)(PadR2 | PadRight | cropGamepadButtons);
+                orMask |= (ushort)(PadR2 | PadRight | actionButtons);
                 ApplyControllerQuickActions(dpadMode, in context, ref orMask);
                 return;
             }
         }
 
         // KBM is authority while its movement mask is non-zero.
-        var kbmDistributes = context.KbmMoveMask != 0;
+        var kbmIsAuthority = context.KbmMoveMask != 0;
         // The context KBM mask always wins. The nibble built from action ids is used only when no
         // gamepad button is down.
-        var kbmMask = kbmDistributes
+        var kbmMask = kbmIsAuthority
             ? MapKbmMaskDirection(context.KbmMoveMask, isoMode)
-            : context.GamepadButtonsMask == 0 && cropKbmMove != 0
-                ? MapKbmMaskDirection(cropKbmMove, isoMode)
+            : context.GamepadButtonsMask == 0 && actionKbmMove != 0
+                ? MapKbmMaskDirection(actionKbmMove, isoMode)
                 : (ushort)0;
 
         // Analog stick path
@@ -456,7 +456,7 @@ public sealed class Slus01115NativeActionHook : INativeGameActionHook
             ApplyControllerQuickActions(dpadMode, in context, ref orMask);
         }
 
-        orMask |= (ushort)(kbmMask | analogMask | dpadMovementMask | cropGamepadButtons);
+        orMask |= (ushort)(kbmMask | analogMask | dpadMovementMask | actionButtons);
 
         // Run speed is decided last, once it is known which movement sources produced bits.
         ApplyMovementSpeed(dpadMode, dpadMovementMask != 0, analogMask != 0, stickMagSq, sprintHeld, secondaryActive, ref orMask, ref clearMask);
@@ -730,7 +730,7 @@ public sealed class Slus01115NativeActionHook : INativeGameActionHook
 
     // Resolve PsxCpu.GetControllerAxes once at static-init; null when the core does not expose it,
     // in which case the axes are centred.
-    private static Func<PsxCpu, int, (byte Left, byte Right, byte RX, byte RY)>? CreateAxesAccessor()
+    private static Func<PsxCpu, int, (byte LeftX, byte LeftY, byte RightX, byte RightY)>? CreateAxesAccessor()
     {
         // Non-public members are included in the lookup. The search matches a single int
         // parameter.
