@@ -22,7 +22,7 @@ public sealed class Slus01115HapticRumbleController
     /// <summary>Cumulative count of ticks observed with a non-zero motor value (session telemetry).</summary>
     public long PulseCount { get; private set; }
 
-    /// <summary>Diagnostic — observer never mutates guest RAM (SPEC Sovereign 2).</summary>
+    /// <summary>Diagnostic — observer never mutates guest RAM.</summary>
     public bool HasGuestRamMutation { get; private set; }
 
     /// <summary>
