@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using HMBackToNatureRecomp.Module.Contracts;
 using reStation.Contracts;
 
 namespace HMBackToNatureRecomp.Module.Video;
@@ -114,7 +115,7 @@ public sealed class SmartIsometricViewportPolicy
             return false;
         }
 
-        var activeEngineMode = cpu.Read32(0x8005_E39Cu);
+        var activeEngineMode = cpu.Read32(Slus01115ModuleConstants.ActiveOverlayIdAddr);
         var allowedMode = activeEngineMode
             is 2u
                 or 6u
@@ -132,7 +133,7 @@ public sealed class SmartIsometricViewportPolicy
 
         // The load flag is read once and used twice: 1 refuses widescreen, and 2 enables the
         // GPU-width fallback below.
-        var loadFlag = cpu.Read32(0x8007_0CC0u);
+        var loadFlag = cpu.Read32(Slus01115ModuleConstants.SubmodeStateAddr);
         if (loadFlag == 1u)
         {
             reason = "area-loading";
@@ -221,14 +222,14 @@ public sealed class SmartIsometricViewportPolicy
 
     private static bool HasActiveModalOrDialogue(IReStationCpu cpu)
     {
-        var modalActive = cpu.Read8(0x8006_C904u) != 0;
-        var gameState = cpu.Read32(0x8006_C844u);
-        var dialogueOrInventoryFlags = gameState & 0x1800_0000u;
-        var dialogueListHead = cpu.Read32(0x8012_6FE0u);
-        var unitizedValue = cpu.Read16(0x8012_8420u);
-        var isIndoors = cpu.Read32(0x8012_73DCu);
-        var bgmScriptCursorA = cpu.Read32(0x8012_D52Cu);
-        var mapScriptOverlayDispatch = cpu.Read32(0x8012_D79Cu);
+        var modalActive = cpu.Read8(Slus01115ModuleConstants.DialogueActiveAddr) != 0;
+        var gameState = cpu.Read32(Slus01115ModuleConstants.CoreEngineFlags0Addr);
+        var dialogueOrInventoryFlags = gameState & Slus01115ModuleConstants.CoreEngineUiModalMask;
+        var dialogueListHead = cpu.Read32(Slus01115ModuleConstants.Part11UiStateAddr);
+        var unitizedValue = cpu.Read16(Slus01115ModuleConstants.Part11MapUiModalAddr);
+        var isIndoors = cpu.Read32(Slus01115ModuleConstants.Part11UiMenuModeAddr);
+        var bgmScriptCursorA = cpu.Read32(Slus01115ModuleConstants.HudInventoryStateAddr);
+        var mapScriptOverlayDispatch = cpu.Read32(Slus01115ModuleConstants.ShopMenuStateAddr);
 
         // Any one nonzero value refuses widescreen.
         return modalActive ||
