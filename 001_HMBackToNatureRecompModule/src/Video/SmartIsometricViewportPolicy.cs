@@ -225,20 +225,20 @@ public sealed class SmartIsometricViewportPolicy
         var modalActive = cpu.Read8(Slus01115ModuleConstants.DialogueActiveAddr) != 0;
         var gameState = cpu.Read32(Slus01115ModuleConstants.CoreEngineFlags0Addr);
         var dialogueOrInventoryFlags = gameState & Slus01115ModuleConstants.CoreEngineUiModalMask;
-        var dialogueListHead = cpu.Read32(Slus01115ModuleConstants.Part11UiStateAddr);
-        var unitizedValue = cpu.Read16(Slus01115ModuleConstants.Part11MapUiModalAddr);
-        var isIndoors = cpu.Read32(Slus01115ModuleConstants.Part11UiMenuModeAddr);
-        var bgmScriptCursorA = cpu.Read32(Slus01115ModuleConstants.HudInventoryStateAddr);
-        var mapScriptOverlayDispatch = cpu.Read32(Slus01115ModuleConstants.ShopMenuStateAddr);
+        var uiState = cpu.Read32(Slus01115ModuleConstants.Part11UiStateAddr);
+        var mapUiModal = cpu.Read16(Slus01115ModuleConstants.Part11MapUiModalAddr);
+        var uiMenuMode = cpu.Read32(Slus01115ModuleConstants.Part11UiMenuModeAddr);
+        var hudInventoryState = cpu.Read32(Slus01115ModuleConstants.HudInventoryStateAddr);
+        var shopMenuState = cpu.Read32(Slus01115ModuleConstants.ShopMenuStateAddr);
 
         // Any one nonzero value refuses widescreen.
         return modalActive ||
                dialogueOrInventoryFlags != 0 ||
-               dialogueListHead != 0 ||
-               unitizedValue != 0 ||
-               isIndoors != 0 ||
-               bgmScriptCursorA != 0 ||
-               mapScriptOverlayDispatch != 0;
+               uiState != 0 ||
+               mapUiModal != 0 ||
+               uiMenuMode != 0 ||
+               hudInventoryState != 0 ||
+               shopMenuState != 0;
     }
 
     /// <summary>
