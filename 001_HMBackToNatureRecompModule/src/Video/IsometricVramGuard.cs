@@ -148,7 +148,7 @@ public sealed class IsometricVramGuard : IRecompWidescreenProvider
         // Section 0 must start right after the 36-byte (0x24) header, and each later section must
         // start where the one before it ends (offset + count * stride). For example, sec0Count 3
         // puts section 1 at 36 + 3 * 8 = 60 (0x3C).
-        var expectedSec0 = 36u;
+        var expectedSec0 = (uint)SpriteBankHeaderSizeBytes;
         var expectedSec1 = sec0Off + (uint)sec0Count * Section0StrideBytes;
         var expectedSec2 = sec1Off + (uint)sec1Count * Section1StrideBytes;
         var expectedSec3 = sec2Off + (uint)sec2Count * Section2StrideBytes;
