@@ -85,7 +85,7 @@ public sealed class Part9SoundbankInspector
             return false;
         }
 
-        uint interleave = BinaryPrimitives.ReadUInt32LittleEndian(data[8..12]);
+        uint vabId = BinaryPrimitives.ReadUInt32LittleEndian(data[8..12]);
         uint fileSize = BinaryPrimitives.ReadUInt32LittleEndian(data[12..16]);
         uint waveformSizeBytes = BinaryPrimitives.ReadUInt32LittleEndian(data[16..20]);
 
@@ -112,7 +112,7 @@ public sealed class Part9SoundbankInspector
             }
         }
 
-        header = new PBavHeader(version, interleave, fileSize, waveformSizeBytes, programCount, toneCount, vagCount, hasExtendedFields);
+        header = new PBavHeader(version, vabId, fileSize, waveformSizeBytes, programCount, toneCount, vagCount, hasExtendedFields);
         error = string.Empty;
         return true;
     }
