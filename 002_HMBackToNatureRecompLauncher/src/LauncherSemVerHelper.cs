@@ -91,13 +91,13 @@ namespace HMBackToNatureRecomp.Launcher
         /// root before "app". The first file that exists wins.
         /// </summary>
         internal static string? FindPlayerExeInLeaf(string leafDir) =>
-            ((IEnumerable<string>)new[]
+            new[]
             {
                 Path.Combine(leafDir, "reSlate.Player.exe"), Path.Combine(leafDir, "app", "reSlate.Player.exe"),
                 Path.Combine(leafDir, "reSlate.exe"), Path.Combine(leafDir, "app", "reSlate.exe"),
                 Path.Combine(leafDir, "reStation.Player.exe"), Path.Combine(leafDir, "app", "reStation.Player.exe"),
                 Path.Combine(leafDir, "reStation.exe"), Path.Combine(leafDir, "app", "reStation.exe")
-            }).FirstOrDefault(File.Exists);
+            }.FirstOrDefault(File.Exists);
 
         /// <summary>
         /// A missing manifest or an unparsable minimum counts as a match. An unreadable manifest,
