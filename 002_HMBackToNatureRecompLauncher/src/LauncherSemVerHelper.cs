@@ -71,8 +71,8 @@ namespace HMBackToNatureRecomp.Launcher
 
                         var exe = FindPlayerExeInLeaf(dir);
                         if (exe == null) continue;
-                        var byComparison = winnerVersion == null ? 1 : CompareEcosystemSemVer(version, winnerVersion.Value);
-                        if (byComparison > 0 || (byComparison == 0 && isSlate && !winnerIsSlate))
+                        var comparison = winnerVersion == null ? 1 : CompareEcosystemSemVer(version, winnerVersion.Value);
+                        if (comparison > 0 || (comparison == 0 && isSlate && !winnerIsSlate))
                         {
                             winnerVersion = version;
                             winner = exe;

@@ -43,15 +43,15 @@ internal static class LauncherContainmentAndModule
             return explicitResolved;
         }
 
-        var stationBase = Path.GetFullPath(baseDir);
+        var fullBase = Path.GetFullPath(baseDir);
         var candidates = new[]
         {
-            Path.Combine(stationBase, "app", "MeadowValley-BackToEarth-SlateOne-04.recomp"),
-            Path.Combine(stationBase, "MeadowValley-BackToEarth-SlateOne-04.recomp"),
-            Path.Combine(stationBase, "app", "HMBackToNatureRecomp.recomp"),
-            Path.Combine(stationBase, "HMBackToNatureRecomp.recomp"),
-            Path.Combine(stationBase, "app", "module.recomp.json"),
-            Path.Combine(stationBase, "module.recomp.json"),
+            Path.Combine(fullBase, "app", "MeadowValley-BackToEarth-SlateOne-04.recomp"),
+            Path.Combine(fullBase, "MeadowValley-BackToEarth-SlateOne-04.recomp"),
+            Path.Combine(fullBase, "app", "HMBackToNatureRecomp.recomp"),
+            Path.Combine(fullBase, "HMBackToNatureRecomp.recomp"),
+            Path.Combine(fullBase, "app", "module.recomp.json"),
+            Path.Combine(fullBase, "module.recomp.json"),
         };
 
         // The first existing candidate in list order wins. The exception reports the first
@@ -195,13 +195,13 @@ internal static class LauncherContainmentAndModule
             "--log-dir", env.LogDirectory,
         };
 
-        var playerManifestExists = File.Exists(Path.Combine(env.DataDirectory, "gamedata", "disc_manifest.json"));
+        var discManifestExists = File.Exists(Path.Combine(env.DataDirectory, "gamedata", "disc_manifest.json"));
         // --preload-media is injected only when neither --disc nor --preload-media was given and
         // no disc_manifest.json exists yet. User-forwarded args are appended after the launcher's
         // own args, in their given order.
         if (string.IsNullOrWhiteSpace(options.DiscPath)
             && string.IsNullOrWhiteSpace(options.PreloadMediaPath)
-            && !playerManifestExists
+            && !discManifestExists
             && !string.IsNullOrWhiteSpace(preloadMediaPath))
         {
             args.Add("--preload-media");
@@ -314,10 +314,10 @@ internal static class LauncherContainmentAndModule
 
     private static JsonObject? TryLoadExampleTemplate(string baseDir)
     {
-        var cwdExample = Path.Combine(Path.GetFullPath(baseDir), "settings.example.json");
-        if (File.Exists(cwdExample))
+        var baseDirExample = Path.Combine(Path.GetFullPath(baseDir), "settings.example.json");
+        if (File.Exists(baseDirExample))
         {
-            return TryParseObject(File.ReadAllText(cwdExample, Encoding.UTF8));
+            return TryParseObject(File.ReadAllText(baseDirExample, Encoding.UTF8));
         }
 
         using var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(SettingsExampleResource);
@@ -447,11 +447,11 @@ internal static class LauncherLegacyMigrationHelper
             var legacyCfg = File.Exists(Path.Combine(legacyRoot, "data", "settings.json"))
                 ? Path.Combine(legacyRoot, "data", "settings.json")
                 : Path.Combine(legacyRoot, "settings.json");
-            var layerCfg = Path.Combine(dataDir, "settings.json");
-            if (File.Exists(legacyCfg) && !File.Exists(layerCfg))
+            var dataCfg = Path.Combine(dataDir, "settings.json");
+            if (File.Exists(legacyCfg) && !File.Exists(dataCfg))
             {
                 Directory.CreateDirectory(dataDir);
-                File.Copy(legacyCfg, layerCfg, overwrite: false);
+                File.Copy(legacyCfg, dataCfg, overwrite: false);
                 copied++;
             }
         }
@@ -543,7 +543,7 @@ internal static class LauncherLoggerAndRunner
             return resolved;
         }
 
-        var manifestSemantic = new RecompPackageManifest
+        var packageManifest = new RecompPackageManifest
         {
             ModuleId = manifest.ModuleId,
             Title = manifest.Title,
@@ -575,7 +575,7 @@ internal static class LauncherLoggerAndRunner
                     : new[] { track },
                 minVerStr);
 
-            var resolution = resolver.ResolveForManifest(engineRoot, manifestSemantic);
+            var resolution = resolver.ResolveForManifest(engineRoot, packageManifest);
             // The side-by-side leaf wins when the resolver found nothing, or when the leaf's
             // version is equal to or newer than the resolver's pick. On a tie the leaf is used.
             // The first engine root that yields either result ends the search, so root order
@@ -650,7 +650,7 @@ internal static class LauncherLoggerAndRunner
         yield return Path.Combine(fullBase, "engines");
         // This is the grandparent of the base directory, for example C:\suite\games\hm gives
         // C:\suite. It is null when the base directory is too shallow.
-        var parent = Directory.GetParent(fullBase)?.Parent?.FullName;
+        var grandparent = Directory.GetParent(fullBase)?.Parent?.FullName;
 
         var sandbox = SandboxEnvironmentSeam.ResolveCurrent();
         // There is no default suite under isolation. Inside a sandbox, the host default is mapped
@@ -664,7 +664,7 @@ internal static class LauncherLoggerAndRunner
         var suiteCandidates = new (string? Raw, bool AlwaysAllow)[]
         {
             (options.SuiteDir, true),
-            (parent, true),
+            (grandparent, true),
             (cfgSuite, false),
             (defaultSuite, true),
         };
