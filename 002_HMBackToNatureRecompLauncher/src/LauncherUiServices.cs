@@ -10,6 +10,7 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Foundation.Core;
+using HMBackToNatureRecomp.Launcher.Settings;
 using reEngine.Core.Aot;
 using reEngine.Core.Bootstrap;
 using reEngine.Core.Manifests;
@@ -279,7 +280,7 @@ internal static class LauncherContainmentAndModule
             : TryLoadExampleTemplate(baseDir);
         payload ??= new JsonObject
         {
-            ["schemaVersion"] = 2,
+            ["schemaVersion"] = SettingsMigrator.CurrentSchemaVersion,
             ["appId"] = "meadowvalley-backtoearth-slateone-04",
             ["isWidescreen16By9"] = false,
             ["controllerDpadMode"] = "quickActions",
