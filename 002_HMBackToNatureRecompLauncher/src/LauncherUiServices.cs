@@ -529,14 +529,14 @@ internal static class LauncherLoggerAndRunner
     {
         // A blank manifest value defaults to minimum 0.4.0 on track 0.4.x. The same defaults feed
         // both resolvers and the diagnostics.
-        var minVerStr = string.IsNullOrWhiteSpace(manifest.EngineVersion) ? "0.4.0" : manifest.EngineVersion!;
-        var track = string.IsNullOrWhiteSpace(manifest.CompatibleEngineTrack) ? "0.4.x" : manifest.CompatibleEngineTrack!;
+        var minVerStr = string.IsNullOrWhiteSpace(manifest.EngineVersion) ? "0.4.0" : manifest.EngineVersion;
+        var track = string.IsNullOrWhiteSpace(manifest.CompatibleEngineTrack) ? "0.4.x" : manifest.CompatibleEngineTrack;
 
         // An explicit --engine-dir is final. When it has no compatible player, null is returned
         // and no other root is tried.
         if (!string.IsNullOrWhiteSpace(options.EngineDir))
         {
-            var resolved = TryResolveExplicitEnginePath(options.EngineDir!, manifest.EngineId, track, minVerStr);
+            var resolved = TryResolveExplicitEnginePath(options.EngineDir, manifest.EngineId, track, minVerStr);
             diagnostic = resolved is not null
                 ? $"Resolved via --engine-dir: {resolved}"
                 : $"--engine-dir '{options.EngineDir}' does not contain a compatible {manifest.EngineId} ({track} >= {minVerStr}) player.";
