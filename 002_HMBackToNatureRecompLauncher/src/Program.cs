@@ -208,15 +208,15 @@ namespace HMBackToNatureRecomp.Launcher
 
                 // No preload file is picked when a disc manifest exists (except in verify), or
                 // when --disc or --preload-media is given.
-                var discForResolve = File.Exists(Path.Combine(env.DataDirectory, "gamedata", "disc_manifest.json")) && !cli.VerifyOnly
+                var preloadMedia = File.Exists(Path.Combine(env.DataDirectory, "gamedata", "disc_manifest.json")) && !cli.VerifyOnly
                     ? null
                     : (string.IsNullOrWhiteSpace(cli.DiscPath) && string.IsNullOrWhiteSpace(cli.PreloadMediaPath)
                         ? LauncherContainmentAndModule.SelectPrimaryPreloadMediaFile(env.DataDirectory, baseDir, packagePath)
                         : null);
 
-                LauncherContainmentAndModule.ValidateByoMediaAvailability(cli, env, discForResolve);
+                LauncherContainmentAndModule.ValidateByoMediaAvailability(cli, env, preloadMedia);
 
-                var executable = LauncherLoggerAndRunner.ResolvePlayerExecutable(baseDir, cli, manifest, out var source, env.ConfigFilePath);
+                var executable = LauncherLoggerAndRunner.ResolvePlayerExecutable(baseDir, cli, manifest, out var diagnostic, env.ConfigFilePath);
                 if (executable is null)
                 {
                     // The synthetic target is used only when the test launch seam is set and no
@@ -230,14 +230,14 @@ namespace HMBackToNatureRecomp.Launcher
                     }
                     else
                     {
-                        LauncherLoggerAndRunner.ReportMissingEngine(cli, source, log);
+                        LauncherLoggerAndRunner.ReportMissingEngine(cli, diagnostic, log);
                         return 4;
                     }
                 }
                 else
-                    log.Info("ENGINE", source);
+                    log.Info("ENGINE", diagnostic);
 
-                var effectiveArgs = LauncherContainmentAndModule.BuildEffectiveForwardedArgs(cli, env, packagePath, discForResolve);
+                var effectiveArgs = LauncherContainmentAndModule.BuildEffectiveForwardedArgs(cli, env, packagePath, preloadMedia);
                 return LauncherLoggerAndRunner.LaunchPlayer(executable, effectiveArgs, baseDir, cli, log, suppressWindowOverride: hideWindow);
             }
             catch (OperationCanceledException)
