@@ -217,7 +217,7 @@ internal static class LauncherContainmentAndModule
         return args.ToArray();
     }
 
-    internal static void TryRunOptInLegacyMigration(string dataDir, LauncherCliOptions options, LauncherLogSession log)
+    internal static void RunOptInLegacyMigration(string dataDir, LauncherCliOptions options, LauncherLogSession log)
     {
         LauncherLegacyMigrationHelper.Run(dataDir, options, log);
     }

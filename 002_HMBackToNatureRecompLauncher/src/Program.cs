@@ -200,7 +200,7 @@ namespace HMBackToNatureRecomp.Launcher
                         m => log.Info("MIGRATE", m),
                         m => log.Warn("MIGRATE", m));
 
-                    LauncherContainmentAndModule.TryRunOptInLegacyMigration(env.DataDirectory, cli, log);
+                    LauncherContainmentAndModule.RunOptInLegacyMigration(env.DataDirectory, cli, log);
                 }
 
                 var packagePath = LauncherContainmentAndModule.ResolveModulePackagePath(baseDir, cli.ModulePath);
