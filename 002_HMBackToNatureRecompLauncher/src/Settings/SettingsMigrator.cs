@@ -309,15 +309,15 @@ internal static class SettingsMigrator
         // The legacy widescreen flag decides the aspect mode only when aspectRatioMode is missing
         // or blank. An unrecognized non-blank mode becomes "nativePar" regardless.
         // isWidescreen16By9 is then rewritten from the resulting mode, so the two never disagree.
-        bool legacyWs = GetBool(root, "isWidescreen16By9") ?? GetBool(root, "widescreen16By9") ?? false;
-        string aspectRatioMode = NormalizeAspectRatioMode(GetString(root, "aspectRatioMode"), legacyWs);
+        bool legacyWidescreen = GetBool(root, "isWidescreen16By9") ?? GetBool(root, "widescreen16By9") ?? false;
+        string aspectRatioMode = NormalizeAspectRatioMode(GetString(root, "aspectRatioMode"), legacyWidescreen);
 
         JsonObject metaJson = BuildMetadataJson(root);
 
         // The schema version is never lowered. Math.Max keeps a newer number, so 5 stays 5, and
         // raises an older or missing one to 2. Every known key is rebuilt from the helpers here
         // rather than copied.
-        JsonObject root2 = new()
+        JsonObject canonical = new()
         {
             ["schemaVersion"]           = Math.Max(CurrentSchemaVersion, GetInt(root, "schemaVersion") ?? CurrentSchemaVersion),
             ["appId"]                   = string.IsNullOrWhiteSpace(appId)
@@ -357,22 +357,22 @@ internal static class SettingsMigrator
 
         // Kept only as a non-blank string, and trimmed.
         if (GetString(root, "lastDiscPath") is string lastDisc)
-            root2["lastDiscPath"] = lastDisc;
+            canonical["lastDiscPath"] = lastDisc;
 
         if (GetString(root, "lastModulePath") is string lastModule)
-            root2["lastModulePath"] = lastModule;
+            canonical["lastModulePath"] = lastModule;
 
         // Omitted when missing or not an object. The key is in KnownCanonicalKeys, so a non-object
         // value is not passed through either.
         var modernActionBindings = MigrateModernBindings(root, "modernActionBindings", false);
         if (modernActionBindings is not null)
-            root2["modernActionBindings"] = modernActionBindings;
+            canonical["modernActionBindings"] = modernActionBindings;
 
         var modernControllerBindings = MigrateModernBindings(root, "modernControllerBindings", true);
         if (modernControllerBindings is not null)
-            root2["modernControllerBindings"] = modernControllerBindings;
+            canonical["modernControllerBindings"] = modernControllerBindings;
 
-        root2["metadataJson"] = metaJson;
+        canonical["metadataJson"] = metaJson;
 
         // Unknown keys are deep-cloned because a JsonNode can have only one parent, and adding a
         // node still attached to root would throw. Matching is case-insensitive, so a differently
@@ -380,10 +380,10 @@ internal static class SettingsMigrator
         foreach (var (key, val) in root)
         {
             if (!KnownCanonicalKeys.Contains(key) && !LegacyAliasSet.Contains(key))
-                root2[key] = val?.DeepClone();
+                canonical[key] = val?.DeepClone();
         }
 
-        return root2;
+        return canonical;
     }
 
     private static string NormalizeFrameRateMode(string? raw, int? numeric = null)
@@ -467,7 +467,7 @@ internal static class SettingsMigrator
     {
         // The rebuilt object holds only "bindings" and, when the source had an object there,
         // "controllerBindings". Any other member of the old keyBindings is dropped.
-        JsonObject controllerDict = new() { ["bindings"] = MigrateKeyBindings(root, classic) };
+        JsonObject keyBindings = new() { ["bindings"] = MigrateKeyBindings(root, classic) };
 
         if (TryFindProperty(root, "keyBindings", out JsonNode? kbNode)
             && kbNode is JsonObject kb
@@ -481,23 +481,23 @@ internal static class SettingsMigrator
                 if (TryGetInt(ctlVal, out int code) && (code == 0 || IsValidSlotCode(code, isCtrl: true)))
                     result[ctlKey] = code;
             }
-            controllerDict["controllerBindings"] = result;
+            keyBindings["controllerBindings"] = result;
         }
 
-        return controllerDict;
+        return keyBindings;
     }
 
     private static JsonObject MigrateKeyBindings(JsonObject root, bool classic)
     {
         JsonObject res = new();
 
-        foreach (var (action, v1Code) in DefaultBindings)
+        foreach (var (action, defaultCode) in DefaultBindings)
         {
             // Classic control changes only the four d-pad seeds. Every other action keeps its
             // DefaultBindings code, and saved codes applied below still override these seeds.
             int seed = classic
-                ? action switch { "DPadUp" => 82, "DPadDown" => 81, "DPadLeft" => 80, "DPadRight" => 79, _ => v1Code }
-                : v1Code;
+                ? action switch { "DPadUp" => 82, "DPadDown" => 81, "DPadLeft" => 80, "DPadRight" => 79, _ => defaultCode }
+                : defaultCode;
             res[action] = seed;
         }
 
@@ -1042,10 +1042,10 @@ internal static class SettingsMigrator
 
         // All four keys must exist. Only presence is tested here, so the inputProfileMode value is
         // never inspected; the other three were checked in the loop.
-        bool hasFrameRateModeOk     = hasInputProfileMode && hasFrameRateMode;
-        bool hasModeAssignmentsOk   = hasControllerDpadMode && hasIsometricMoveMode;
+        bool hasProfileAndFrameRateModes = hasInputProfileMode && hasFrameRateMode;
+        bool hasDpadAndIsometricModes    = hasControllerDpadMode && hasIsometricMoveMode;
 
-        if (!hasFrameRateModeOk || !hasModeAssignmentsOk)
+        if (!hasProfileAndFrameRateModes || !hasDpadAndIsometricModes)
             return true;
 
         // Non-object metadata does not trigger a rewrite here. BuildCanonical replaces it only
@@ -1223,7 +1223,7 @@ internal static class SettingsMigrator
         int expected = Math.Clamp(parsed, min, max);
         // Sixteen characters hold any Int32; the longest, int.MinValue, takes eleven.
         Span<char> buf = stackalloc char[16];
-        return expected.TryFormat(buf, out int cChars, provider: CultureInfo.InvariantCulture) && raw.AsSpan().SequenceEqual(buf[..cChars]);
+        return expected.TryFormat(buf, out int charsWritten, provider: CultureInfo.InvariantCulture) && raw.AsSpan().SequenceEqual(buf[..charsWritten]);
     }
 
     private static bool IsExactBackendId(JsonElement el)
