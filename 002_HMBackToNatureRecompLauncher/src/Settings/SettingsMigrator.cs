@@ -119,10 +119,6 @@ internal static class SettingsMigrator
         },
         StringComparer.OrdinalIgnoreCase);
 
-    /// <summary>
-    /// ElementBindingsMapNeedsMigration compares against a literal 3, so the two must change
-    /// together.
-    /// </summary>
     private const int MaxBindingsPerDevice = 3;
     /// <summary>
     /// Replaces a blank appId or "restation" in any casing; NeedsMigrationElement forces a rewrite
@@ -1288,7 +1284,7 @@ internal static class SettingsMigrator
             // codes, or holds any code outside the device's range also forces a rewrite.
             if (ResolveModernActionKey(p.Name) != p.Name
                 || p.Value.ValueKind != JsonValueKind.Array
-                || p.Value.GetArrayLength() > 3)
+                || p.Value.GetArrayLength() > MaxBindingsPerDevice)
                 return true;
 
             foreach (var slot in p.Value.EnumerateArray())
