@@ -759,17 +759,15 @@ internal static class SettingsMigrator
     {
         // Each side is clamped to 0..64, so 100 becomes 64 and -3 becomes 0. A missing side
         // becomes 0, and a non-object value yields all zeros.
-        JsonObject obj = TryFindProperty(root, "overscanCropPx", out JsonNode? node) && node is JsonObject o
+        return TryFindProperty(root, "overscanCropPx", out JsonNode? node) && node is JsonObject o
             ? new()
             {
-                ["top"]    = (JsonNode)Math.Clamp(GetInt(o, "top") ?? 0, 0, 64),
-                ["bottom"] = (JsonNode)Math.Clamp(GetInt(o, "bottom") ?? 0, 0, 64),
-                ["left"]   = (JsonNode)Math.Clamp(GetInt(o, "left") ?? 0, 0, 64),
-                ["right"]  = (JsonNode)Math.Clamp(GetInt(o, "right") ?? 0, 0, 64),
+                ["top"]    = Math.Clamp(GetInt(o, "top") ?? 0, 0, 64),
+                ["bottom"] = Math.Clamp(GetInt(o, "bottom") ?? 0, 0, 64),
+                ["left"]   = Math.Clamp(GetInt(o, "left") ?? 0, 0, 64),
+                ["right"]  = Math.Clamp(GetInt(o, "right") ?? 0, 0, 64),
             }
             : new() { ["top"] = 0, ["bottom"] = 0, ["left"] = 0, ["right"] = 0 };
-
-        return obj;
     }
 
     internal static string NormalizeIndoorWidthClampPx(JsonObject? meta)
