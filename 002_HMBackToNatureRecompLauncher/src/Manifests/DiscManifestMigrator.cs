@@ -135,34 +135,34 @@ internal static class DiscManifestMigrator
             return new DiscManifestMigrationResult(false, discPath, 0, warnings);
         }
 
-        if (!NeedsMigration(root!))
+        if (!NeedsMigration(root))
         {
             // Current-format manifests are still checked, so serial and image warnings appear on
             // every start.
-            VerifyDiscMetadata(root!, resolvedDataDir, gameDataDir, warnings, logWarn);
+            VerifyDiscMetadata(root, resolvedDataDir, gameDataDir, warnings, logWarn);
             return new DiscManifestMigrationResult(false, discPath, 0, warnings);
         }
 
         // The raw text is backed up before anything is rewritten.
         var backupPath = SettingsMigrator.WriteHistoryBackup(resolvedDataDir, "disc_manifest.v1", raw);
         // A legacy productCode stands in for a missing serialNumber.
-        var serial = SettingsMigrator.GetString(root!, "serialNumber")
-                     ?? SettingsMigrator.GetString(root!, "productCode")
+        var serial = SettingsMigrator.GetString(root, "serialNumber")
+                     ?? SettingsMigrator.GetString(root, "productCode")
                      ?? DefaultSerialNumber;
-        var moduleId = NormalizeModuleId(SettingsMigrator.GetString(root!, "moduleId"));
-        var primary = ResolvePrimaryImagePath(root!, resolvedDataDir, gameDataDir, out var normCount);
-        var cue = NormalizeOptionalContainedPath(SettingsMigrator.GetString(root!, "cueSheetPath"), resolvedDataDir, gameDataDir);
-        var (files, fileNorm) = MigrateEntries(root!);
+        var moduleId = NormalizeModuleId(SettingsMigrator.GetString(root, "moduleId"));
+        var primary = ResolvePrimaryImagePath(root, resolvedDataDir, gameDataDir, out var normCount);
+        var cue = NormalizeOptionalContainedPath(SettingsMigrator.GetString(root, "cueSheetPath"), resolvedDataDir, gameDataDir);
+        var (files, fileNorm) = MigrateEntries(root);
 
         var migrated = new JsonObject
         {
             ["schemaVersion"] = 1,
             ["moduleId"] = moduleId,
             ["serialNumber"] = serial,
-            ["volumeId"] = SettingsMigrator.GetString(root!, "volumeId") ?? string.Empty,
+            ["volumeId"] = SettingsMigrator.GetString(root, "volumeId") ?? string.Empty,
             ["primaryImagePath"] = primary ?? string.Empty,
-            ["verifiedAtUtc"] = SettingsMigrator.GetString(root!, "verifiedAtUtc")
-                                ?? SettingsMigrator.GetString(root!, "ingestedAtUtc")
+            ["verifiedAtUtc"] = SettingsMigrator.GetString(root, "verifiedAtUtc")
+                                ?? SettingsMigrator.GetString(root, "ingestedAtUtc")
                                 ?? DateTime.UtcNow.ToString("O", CultureInfo.InvariantCulture),
             ["files"] = files,
         };
@@ -170,7 +170,7 @@ internal static class DiscManifestMigrator
         if (!string.IsNullOrWhiteSpace(cue))
             migrated["cueSheetPath"] = cue;
 
-        var preloadRaw = SettingsMigrator.GetString(root!, "preloadRomDir");
+        var preloadRaw = SettingsMigrator.GetString(root, "preloadRomDir");
         // Counted as a normalization only when the stored text changes. Invalid values throw here.
         if (preloadRaw is not null)
         {
@@ -179,7 +179,7 @@ internal static class DiscManifestMigrator
                 normCount++;
         }
 
-        foreach (var (key, value) in root!)
+        foreach (var (key, value) in root)
         {
             if (!KnownRootKeys.Contains(key))
                 migrated[key] = value?.DeepClone();
