@@ -1,7 +1,7 @@
 namespace HMBackToNatureRecomp.Launcher.Manifests;
 
 /// <summary>
-/// Result of <see cref="DiscManifestMigrationHelper.RewriteIfDataDirMoved" />.
+/// Result of <see cref="DiscManifestMigrator.MigrateIfNeeded" />.
 /// </summary>
 /// <param name="Migrated">Whether any path was actually rewritten and the manifest file was updated.</param>
 /// <param name="ManifestPath">Absolute manifest path that was inspected (and possibly updated).</param>
