@@ -38,9 +38,7 @@ internal static class SaveMigrationHelper
         Action<string> logInfo = null,
         Action<string> logWarn = null)
     {
-        // The cast picks the four-parameter overload. A bare null would fit both string and
-        // Action<string>.
-        return MigrateLegacySavesAndMemcardsIfNeeded(dataDir, (string)null, logInfo, logWarn);
+        return MigrateLegacySavesAndMemcardsIfNeeded(dataDir, null, logInfo, logWarn);
     }
 
     private static string ResolveBaseSaveDir(string resolvedDataDir, string saveDirOverride)
