@@ -150,7 +150,7 @@ internal static class SaveMigrationHelper
                 // "slot3.rst" and destination "alrevia-backtoearth-zenlenor-04_slot3.rst".
                 string suffix = fileName.Substring(prefixLength, fileName.Length - prefixLength);
                 string destination = AppEnvironment.AssertPathContained(
-                    Path.Combine(savesDir, "alrevia-backtoearth-zenlenor-04_" + suffix),
+                    Path.Combine(savesDir, CanonicalModuleId + "_" + suffix),
                     savesDir);
                 if (!File.Exists(destination) && TryAtomicCopyIfMissing(source, destination, logWarn, warnings))
                 {
