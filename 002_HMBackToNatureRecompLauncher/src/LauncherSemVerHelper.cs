@@ -71,8 +71,8 @@ namespace HMBackToNatureRecomp.Launcher
 
                         var exe = FindPlayerExeInLeaf(dir);
                         if (exe == null) continue;
-                        var byComparison = winnerVersion == null ? 1 : CompareEcosystemSemVer(version, winnerVersion.Value);
-                        if (byComparison > 0 || (byComparison == 0 && isSlate && !winnerIsSlate))
+                        var comparison = winnerVersion == null ? 1 : CompareEcosystemSemVer(version, winnerVersion.Value);
+                        if (comparison > 0 || (comparison == 0 && isSlate && !winnerIsSlate))
                         {
                             winnerVersion = version;
                             winner = exe;
@@ -91,13 +91,13 @@ namespace HMBackToNatureRecomp.Launcher
         /// root before "app". The first file that exists wins.
         /// </summary>
         internal static string? FindPlayerExeInLeaf(string leafDir) =>
-            ((IEnumerable<string>)new[]
+            new[]
             {
                 Path.Combine(leafDir, "reSlate.Player.exe"), Path.Combine(leafDir, "app", "reSlate.Player.exe"),
                 Path.Combine(leafDir, "reSlate.exe"), Path.Combine(leafDir, "app", "reSlate.exe"),
                 Path.Combine(leafDir, "reStation.Player.exe"), Path.Combine(leafDir, "app", "reStation.Player.exe"),
                 Path.Combine(leafDir, "reStation.exe"), Path.Combine(leafDir, "app", "reStation.exe")
-            }).FirstOrDefault(File.Exists);
+            }.FirstOrDefault(File.Exists);
 
         /// <summary>
         /// A missing manifest or an unparsable minimum counts as a match. An unreadable manifest,

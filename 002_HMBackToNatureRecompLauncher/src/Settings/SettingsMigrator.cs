@@ -119,10 +119,6 @@ internal static class SettingsMigrator
         },
         StringComparer.OrdinalIgnoreCase);
 
-    /// <summary>
-    /// ElementBindingsMapNeedsMigration compares against a literal 3, so the two must change
-    /// together.
-    /// </summary>
     private const int MaxBindingsPerDevice = 3;
     /// <summary>
     /// Replaces a blank appId or "restation" in any casing; NeedsMigrationElement forces a rewrite
@@ -309,15 +305,15 @@ internal static class SettingsMigrator
         // The legacy widescreen flag decides the aspect mode only when aspectRatioMode is missing
         // or blank. An unrecognized non-blank mode becomes "nativePar" regardless.
         // isWidescreen16By9 is then rewritten from the resulting mode, so the two never disagree.
-        bool legacyWs = GetBool(root, "isWidescreen16By9") ?? GetBool(root, "widescreen16By9") ?? false;
-        string aspectRatioMode = NormalizeAspectRatioMode(GetString(root, "aspectRatioMode"), legacyWs);
+        bool legacyWidescreen = GetBool(root, "isWidescreen16By9") ?? GetBool(root, "widescreen16By9") ?? false;
+        string aspectRatioMode = NormalizeAspectRatioMode(GetString(root, "aspectRatioMode"), legacyWidescreen);
 
         JsonObject metaJson = BuildMetadataJson(root);
 
         // The schema version is never lowered. Math.Max keeps a newer number, so 5 stays 5, and
         // raises an older or missing one to 2. Every known key is rebuilt from the helpers here
         // rather than copied.
-        JsonObject root2 = new()
+        JsonObject canonical = new()
         {
             ["schemaVersion"]           = Math.Max(CurrentSchemaVersion, GetInt(root, "schemaVersion") ?? CurrentSchemaVersion),
             ["appId"]                   = string.IsNullOrWhiteSpace(appId)
@@ -357,22 +353,22 @@ internal static class SettingsMigrator
 
         // Kept only as a non-blank string, and trimmed.
         if (GetString(root, "lastDiscPath") is string lastDisc)
-            root2["lastDiscPath"] = lastDisc;
+            canonical["lastDiscPath"] = lastDisc;
 
         if (GetString(root, "lastModulePath") is string lastModule)
-            root2["lastModulePath"] = lastModule;
+            canonical["lastModulePath"] = lastModule;
 
         // Omitted when missing or not an object. The key is in KnownCanonicalKeys, so a non-object
         // value is not passed through either.
         var modernActionBindings = MigrateModernBindings(root, "modernActionBindings", false);
         if (modernActionBindings is not null)
-            root2["modernActionBindings"] = modernActionBindings;
+            canonical["modernActionBindings"] = modernActionBindings;
 
         var modernControllerBindings = MigrateModernBindings(root, "modernControllerBindings", true);
         if (modernControllerBindings is not null)
-            root2["modernControllerBindings"] = modernControllerBindings;
+            canonical["modernControllerBindings"] = modernControllerBindings;
 
-        root2["metadataJson"] = metaJson;
+        canonical["metadataJson"] = metaJson;
 
         // Unknown keys are deep-cloned because a JsonNode can have only one parent, and adding a
         // node still attached to root would throw. Matching is case-insensitive, so a differently
@@ -380,10 +376,10 @@ internal static class SettingsMigrator
         foreach (var (key, val) in root)
         {
             if (!KnownCanonicalKeys.Contains(key) && !LegacyAliasSet.Contains(key))
-                root2[key] = val?.DeepClone();
+                canonical[key] = val?.DeepClone();
         }
 
-        return root2;
+        return canonical;
     }
 
     private static string NormalizeFrameRateMode(string? raw, int? numeric = null)
@@ -467,7 +463,7 @@ internal static class SettingsMigrator
     {
         // The rebuilt object holds only "bindings" and, when the source had an object there,
         // "controllerBindings". Any other member of the old keyBindings is dropped.
-        JsonObject controllerDict = new() { ["bindings"] = MigrateKeyBindings(root, classic) };
+        JsonObject keyBindings = new() { ["bindings"] = MigrateKeyBindings(root, classic) };
 
         if (TryFindProperty(root, "keyBindings", out JsonNode? kbNode)
             && kbNode is JsonObject kb
@@ -481,23 +477,23 @@ internal static class SettingsMigrator
                 if (TryGetInt(ctlVal, out int code) && (code == 0 || IsValidSlotCode(code, isCtrl: true)))
                     result[ctlKey] = code;
             }
-            controllerDict["controllerBindings"] = result;
+            keyBindings["controllerBindings"] = result;
         }
 
-        return controllerDict;
+        return keyBindings;
     }
 
     private static JsonObject MigrateKeyBindings(JsonObject root, bool classic)
     {
         JsonObject res = new();
 
-        foreach (var (action, v1Code) in DefaultBindings)
+        foreach (var (action, defaultCode) in DefaultBindings)
         {
             // Classic control changes only the four d-pad seeds. Every other action keeps its
             // DefaultBindings code, and saved codes applied below still override these seeds.
             int seed = classic
-                ? action switch { "DPadUp" => 82, "DPadDown" => 81, "DPadLeft" => 80, "DPadRight" => 79, _ => v1Code }
-                : v1Code;
+                ? action switch { "DPadUp" => 82, "DPadDown" => 81, "DPadLeft" => 80, "DPadRight" => 79, _ => defaultCode }
+                : defaultCode;
             res[action] = seed;
         }
 
@@ -763,17 +759,15 @@ internal static class SettingsMigrator
     {
         // Each side is clamped to 0..64, so 100 becomes 64 and -3 becomes 0. A missing side
         // becomes 0, and a non-object value yields all zeros.
-        JsonObject obj = TryFindProperty(root, "overscanCropPx", out JsonNode? node) && node is JsonObject o
+        return TryFindProperty(root, "overscanCropPx", out JsonNode? node) && node is JsonObject o
             ? new()
             {
-                ["top"]    = (JsonNode)Math.Clamp(GetInt(o, "top") ?? 0, 0, 64),
-                ["bottom"] = (JsonNode)Math.Clamp(GetInt(o, "bottom") ?? 0, 0, 64),
-                ["left"]   = (JsonNode)Math.Clamp(GetInt(o, "left") ?? 0, 0, 64),
-                ["right"]  = (JsonNode)Math.Clamp(GetInt(o, "right") ?? 0, 0, 64),
+                ["top"]    = Math.Clamp(GetInt(o, "top") ?? 0, 0, 64),
+                ["bottom"] = Math.Clamp(GetInt(o, "bottom") ?? 0, 0, 64),
+                ["left"]   = Math.Clamp(GetInt(o, "left") ?? 0, 0, 64),
+                ["right"]  = Math.Clamp(GetInt(o, "right") ?? 0, 0, 64),
             }
             : new() { ["top"] = 0, ["bottom"] = 0, ["left"] = 0, ["right"] = 0 };
-
-        return obj;
     }
 
     internal static string NormalizeIndoorWidthClampPx(JsonObject? meta)
@@ -1042,10 +1036,10 @@ internal static class SettingsMigrator
 
         // All four keys must exist. Only presence is tested here, so the inputProfileMode value is
         // never inspected; the other three were checked in the loop.
-        bool hasFrameRateModeOk     = hasInputProfileMode && hasFrameRateMode;
-        bool hasModeAssignmentsOk   = hasControllerDpadMode && hasIsometricMoveMode;
+        bool hasProfileAndFrameRateModes = hasInputProfileMode && hasFrameRateMode;
+        bool hasDpadAndIsometricModes    = hasControllerDpadMode && hasIsometricMoveMode;
 
-        if (!hasFrameRateModeOk || !hasModeAssignmentsOk)
+        if (!hasProfileAndFrameRateModes || !hasDpadAndIsometricModes)
             return true;
 
         // Non-object metadata does not trigger a rewrite here. BuildCanonical replaces it only
@@ -1223,7 +1217,7 @@ internal static class SettingsMigrator
         int expected = Math.Clamp(parsed, min, max);
         // Sixteen characters hold any Int32; the longest, int.MinValue, takes eleven.
         Span<char> buf = stackalloc char[16];
-        return expected.TryFormat(buf, out int cChars, provider: CultureInfo.InvariantCulture) && raw.AsSpan().SequenceEqual(buf[..cChars]);
+        return expected.TryFormat(buf, out int charsWritten, provider: CultureInfo.InvariantCulture) && raw.AsSpan().SequenceEqual(buf[..charsWritten]);
     }
 
     private static bool IsExactBackendId(JsonElement el)
@@ -1288,7 +1282,7 @@ internal static class SettingsMigrator
             // codes, or holds any code outside the device's range also forces a rewrite.
             if (ResolveModernActionKey(p.Name) != p.Name
                 || p.Value.ValueKind != JsonValueKind.Array
-                || p.Value.GetArrayLength() > 3)
+                || p.Value.GetArrayLength() > MaxBindingsPerDevice)
                 return true;
 
             foreach (var slot in p.Value.EnumerateArray())
