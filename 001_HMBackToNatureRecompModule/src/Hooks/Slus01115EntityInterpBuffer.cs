@@ -1,4 +1,5 @@
 using System.Buffers.Binary;
+using HMBackToNatureRecomp.Module.Contracts;
 
 namespace HMBackToNatureRecomp.Module.Hooks;
 
@@ -29,8 +30,8 @@ internal sealed class Slus01115EntityInterpBuffer
     private const long MaxTeleportDelta = 65536L;
 
     private const int FarmerPos = 0x71B00;
-    private const uint CoopBaseGuest = 0x800742EC;
-    private const uint BarnNpcBaseGuest = 0x800749F4;
+    private const uint CoopBaseGuest = Slus01115ModuleConstants.CoopAnimalsAddr;
+    private const uint BarnNpcBaseGuest = Slus01115ModuleConstants.BarnNpcActorsAddr;
 
     private bool _hasPrev;
 

@@ -1,4 +1,5 @@
 using System;
+using HMBackToNatureRecomp.Module.Contracts;
 using reStation.Contracts;
 
 namespace HMBackToNatureRecomp.Module.Hooks;
@@ -8,12 +9,12 @@ namespace HMBackToNatureRecomp.Module.Hooks;
 /// </summary>
 public static class Slus01115TraceParityVerifier
 {
-    private const uint ActiveOverlayIdAddr = 0x8005_E39C;
-    private const uint SubmodeStateAddr = 0x8007_0CC0;
-    private const uint CoreEngineFlags0Addr = 0x8006_C844;
-    private const uint TitleLoopPhaseAddr = 0x800C_4A24;
-    private const uint EventScriptStateAddr = 0x800A_0490;
-    private const uint EvaluationOverlayFlagsMask = 0x1800_0000U;
+    private const uint ActiveOverlayIdAddr = Slus01115ModuleConstants.ActiveOverlayIdAddr;
+    private const uint SubmodeStateAddr = Slus01115ModuleConstants.SubmodeStateAddr;
+    private const uint CoreEngineFlags0Addr = Slus01115ModuleConstants.CoreEngineFlags0Addr;
+    private const uint TitleLoopPhaseAddr = Slus01115ModuleConstants.TitlePhaseAddr;
+    private const uint EventScriptStateAddr = Slus01115ModuleConstants.EventScriptCtxAddr + EventScriptStateOffset;
+    private const uint EvaluationOverlayFlagsMask = Slus01115ModuleConstants.CoreEngineUiModalMask;
     private const uint TitleOverlayId = 13;
     private const uint FarmhouseInteriorOverlayId = 14;
     private const uint OutdoorMainOverlayId = 2;
